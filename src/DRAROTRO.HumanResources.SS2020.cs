@@ -9,11 +9,6 @@ using DRAROTRO.HumanResources.SS2020.Entities;
 namespace DRAROTRO.HumanResources.SS2020.Engines {
     public abstract partial class EngineBase {
         /// <summary>
-        /// Runs one SQL text against the database of the given company code and returns the result
-        /// set; every loader here goes through it.
-        /// </summary>
-        public abstract DataTable GetData(string company, string query);
-        /// <summary>
         /// Collects employees of all given companies into the shared Extensions.employees list, so
         /// results accumulate across calls and an employee found in several companies is stored
         /// once with each company added to AssociatedCompanies.
@@ -268,7 +263,7 @@ WHERE M.Ano = {ano} AND M.Origem IN (11,7,21) AND M.MesFiscal = {mes} AND M.Ause
                             (linha.RMMG / linha.DiasPeriodo * linha.Duracao);
                         var C = B * 3;
                         linha.RetribMin = Math.Max(Math.Min(A, C), B);
-                        linha.Notas = $"Retribuição normal dia/período = Soma remunerações período {Convert.ToDouble(row["RetribuicaoNormal"])} / {linha.DiasPeriodo:0.##} dias período x {(linha.Duracao):0.##} dias ausência\n " +
+                        linha.Notas += $"Retribuição normal dia/período = Soma remunerações período {Convert.ToDouble(row["RetribuicaoNormal"])} / {linha.DiasPeriodo:0.##} dias período x {(linha.Duracao):0.##} dias ausência\n " +
                             $"Retribuição parcial/período = Retribuição normal período * {1 - linha.PercLayoff:P} trabalho\n" +
                             $"2/3 Remuneração normal no período = {A:0.##}\n" +
                             $"RMMG/período = {linha.RMMG:0.##} RMMG/{linha.DiasPeriodo:0.##} dias período x {linha.Duracao:0.##} dias\n";

@@ -1,5 +1,4 @@
 using DRAROTRO.HumanResources.SS2020.Entities;
-using DRAROTRO.HumanResources.SS2020.Extensions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -135,14 +134,14 @@ AND M.Ano = {0} AND M.MesFiscal = {1}", year, month));
                                     // With a discount the part paid under lay-off is taken out of
                                     // the base and the worker's own rate kept: base 1000, lay-off
                                     // 400, rate 23.75 gives 142.5.
-                                    valorEncargo = ((movFunc.ValorSujeito - movFunc.VencPropLayoff) * movFunc.PercEncargo / 100);
+                                    valorEncargo = ((movFunc.ValorSujeito - movFunc.VencPropLayoff) * (double)movFunc.PercEncargo / 100);
                                 }
                                 else
                                 {
                                     LinhaCadastroSegSocial.MoveValorParaTaxaReduzida(linhasCadastro, mesReferencia, movFunc.Natureza, movFunc.PercEncargo, parameters.Taxa, movFunc.ValorSujeito, 0, parameters.PPAPerAnteriores);
                                     // Without a discount the whole base is charged at the reduced
                                     // parameter rate: base 1000, rate 11.9 gives 119.
-                                    valorEncargo = ((movFunc.ValorSujeito) * parameters.Taxa / 100);
+                                    valorEncargo = ((movFunc.ValorSujeito) * (double)parameters.Taxa / 100);
                                 }
 
 

@@ -12,14 +12,8 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
     /// Base for engines that gather payroll lines whose social security charges can be exempted or
     /// reduced, across several companies. Subclasses only supply data access.
     /// </summary>
-    public abstract class EngineBase
+    public abstract partial class EngineBase
     {
-        /// <summary>
-        /// The query may be a multi-statement batch that builds and drops a temp table. The rows
-        /// are read from the DataTable this returns.
-        /// </summary>
-        public abstract DataTable GetData(string company, string query);
-
         private static string JoinSqlValues(IEnumerable<string> values)
         {
             // Doubles quotes and joins with "','" so the SQL's surrounding quotes close the list.

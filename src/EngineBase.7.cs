@@ -11,7 +11,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
     /// <summary>
     /// Classe abstracta para implementar providers de dados
     /// </summary>
-    public abstract class EngineBase
+    public abstract partial class EngineBase
     {
         /// <summary>
         /// Retorna os dados da query indicada

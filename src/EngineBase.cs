@@ -30,7 +30,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 				case 2020: return new double[] { 635.00, 666.75, 650.88 }[(int)domicilioFiscal];
 				case 2021: return new double[] { 665.00, 698.25, 682.00 }[(int)domicilioFiscal];
 				case 2022: return new double[] { 705.00, 740.25, 723.00 }[(int)domicilioFiscal];
-				case 2023: return new double[] { 760.00, 798.00, 723.00 }[(int)domicilioFiscal];
+				case 2023: return new double[] { 760.00, 798.00, 785.00 }[(int)domicilioFiscal];
 				// Only 2020 to 2023 are known; any other year throws, so each new year needs its
 				// own case.
 				default: throw new ArgumentOutOfRangeException("ano");
@@ -150,10 +150,6 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 		public abstract void ReplicaFalta(Company source, IEnumerable<Company> targets, String falta);
 		public abstract void ReplicaAusencia(Company source, IEnumerable<Company> targets, String ausencia);
 		public abstract void ReplicaDesconto(Company source, IEnumerable<Company> targets, string desconto);
-		public abstract DataTable GetData(string company, string query);
-
-		public abstract void UpdateData(Company company, string query);
-		public abstract int UpdateDataEx(Company company, String query);
 
 		public abstract void CreateAbsenceForEmployee(CreateAbsencesParameters parameters);
 
