@@ -125,13 +125,14 @@ namespace DRAROTRO.HumanResources.SS2020.Entities
 
         /// <summary>
         /// The SQL that writes the lines' changes to CadastroSegSocial of month mesMapa: DELETE of
-        /// the deleted table rows, UPDATE of the modified ones and INSERT of the added ones. Values
+        /// the deleted table rows, UPDATE of the modified ones and INSERT of the added ones. The
+        /// DELETEs come last, so that an added line can still copy the row it was split from. Values
         /// are written in the invariant culture and texts with their quotes doubled.
         /// </summary>
         public static string GetListUpdate(List<LinhaCadastroSegSocial> linhas, string mesMapa, bool isV10)
         {
             var sql = new StringBuilder();
-            foreach (var linha in linhas)
+            foreach (var linha in linhas.OrderBy(l => l.State == DataRowState.Deleted))
             {
                 string comando = null;
                 if (linha.State == DataRowState.Deleted && linha.Chave != 0)

@@ -140,7 +140,6 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
                 {
                     "UPDATE CadastroSegSocial SET ValorRem = 599.5, ValorRemTxt = CASE WHEN 599.5 < 0 THEN '-' ELSE '' END + REPLACE(STR(599.5 * 100, 9, 0),' ','0'), SinalRem = CASE WHEN 599.5 < 0 THEN '-' ELSE '0' END, DiasTrabalho = 18, SinalDias = '0', Natureza = 'R''', TaxaEmpresa = 23.75, ValorContribEmpresa = 599.5 * 23.75 / 100 WHERE Chave = 1 AND MesMapa = '202103';",
                     "UPDATE CadastroSegSocial SET ValorRem = 1234.5, ValorRemTxt = CASE WHEN 1234.5 < 0 THEN '-' ELSE '' END + REPLACE(STR(1234.5 * 100, 9, 0),' ','0'), SinalRem = CASE WHEN 1234.5 < 0 THEN '-' ELSE '0' END, DiasTrabalho = 3, SinalDias = '-', Natureza = '6', TaxaEmpresa = 23.75, ValorContribEmpresa = 1234.5 * 23.75 / 100 WHERE Chave = 2 AND MesMapa = '202103';",
-                    "DELETE FROM CadastroSegSocial WHERE Chave = 3 AND MesMapa = '202103';",
                     "INSERT INTO CadastroSegSocial (SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
                         + ", ValorRem, ValorRemTxt, SinalRem, DiasTrabalho, SinalDias, Natureza, TaxaEmpresa, ValorContribEmpresa, MesMapa, DataRemuneracao, TaxaFuncionario, ValorContribFuncionario, ValorIsentoSubsAlim, NumDiasIsento, ValorSeguros)"
                         + " SELECT SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
@@ -151,12 +150,28 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
                         + " SELECT SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
                         + ", 0, CASE WHEN 0 < 0 THEN '-' ELSE '' END + REPLACE(STR(0 * 100, 9, 0),' ','0'), CASE WHEN 0 < 0 THEN '-' ELSE '0' END, 0, '0', 'R', 11.9, 0 * 11.9 / 100"
                         + ", '202103', '202101', 11, 0 * 11 / 100, 0, 0, 0 FROM CadastroSegSocial WHERE Chave = 1;",
+                    "DELETE FROM CadastroSegSocial WHERE Chave = 3 AND MesMapa = '202103';",
                 }, sql);
             }
             finally
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void GetListUpdateInsertsALineBeforeDeletingTheRowItWasSplitFrom()
+        {
+            var linhas = new List<LinhaCadastroSegSocial> { Lida(30, "202104", "R", 23.75M, 1000, 30) };
+            LinhaCadastroSegSocial.MoveValorParaTaxaReduzida(linhas, "202104", "R", 23.75M, 11.9M, 1000, 30, false);
+            linhas[0].SetDeleted();
+
+            var sql = LinhaCadastroSegSocial.GetListUpdate(linhas, "202104", false).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+
+            Assert.Equal(2, sql.Length);
+            Assert.StartsWith("INSERT INTO CadastroSegSocial", sql[0]);
+            Assert.EndsWith("FROM CadastroSegSocial WHERE Chave = 30;", sql[0]);
+            Assert.Equal("DELETE FROM CadastroSegSocial WHERE Chave = 30 AND MesMapa = '202104';", sql[1]);
         }
     }
 }
