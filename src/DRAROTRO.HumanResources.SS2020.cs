@@ -34,9 +34,9 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
                         Extensions.employees.Add(new Employee { Codigo = Convert.ToString(row[0]), Nome = Convert.ToString(row[1]), Categoria = Convert.ToString(row[2]), AssociatedCompanies = new List<Company> { company } });
                     }
                 }
-                // Progress is reported after each company using the count before incrementing, so
-                // the last company reports less than 100, e.g. 3 companies give 0, 33 and 66.
-                progress.Invoke(this, new ProgressChangedEventArgs(c++ * 100 / nc, company));
+                // Progress is reported after each company with the companies done so far, e.g. 3
+                // companies give 33, 66 and 100.
+                progress.Invoke(this, new ProgressChangedEventArgs(++c * 100 / nc, company));
             }
             return Extensions.employees;
         }
@@ -65,7 +65,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
                 }
                 // Cancellation is checked only after a whole company has been read.
                 if(cancelArgs.Cancel) throw new OperationCanceledException();
-                progress.Invoke(this, new ProgressChangedEventArgs(companyCount++ * 100 / companies.Count(), company));
+                progress.Invoke(this, new ProgressChangedEventArgs(++companyCount * 100 / companies.Count(), company));
             }
             return allTiposAusencia;
         }
@@ -77,8 +77,8 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
         /// </summary>
         public virtual List<LinhaProcLayoff> GetLayoffProcessings(IEnumerable<Company> companies, int ano, int mes, IEnumerable<string> ausencias, bool propLimHorasCompleto, bool parciaisUsaRegraSS, bool usarRegrasCodTrab, bool fixFev28, ProgressChangedEventHandler progress, CancelEventArgs cancelArgs, out string avisos) {
             var sbAvisos = new StringBuilder();
-            // Throws if companies is empty, because FirstOrDefault then returns null.
-            var moedacontabilidade = companies.FirstOrDefault().Codigo;
+            // An empty company list gives a null code and an empty result.
+            var moedacontabilidade = companies.FirstOrDefault()?.Codigo;
             var list = new List<LinhaProcLayoff>();
             LinhaProcLayoff linha = null;
             // Each company gets an equal share of the 0–100 progress range, e.g. 4 companies give
@@ -298,9 +298,9 @@ WHERE M.Ano = {ano} AND M.Origem IN (11,7,21) AND M.MesFiscal = {mes} AND M.Ause
                             if(!string.IsNullOrWhiteSpace(fevAlerta))
                                 linha.Notas += fevAlerta;
                         }
-                        if(propLimHorasCompleto) {
-                            // Unlike the part-time path horasIRT is not checked here; zero hours
-                            // gives infinity or NaN, and Math.Min then returns NaN.
+                        if(propLimHorasCompleto && horasIRT > 0) {
+                            // As in the part-time path, PercHorario keeps its default when
+                            // horasIRT is 0.
                             linha.PercHorario = Math.Min(1, horasHorario / horasIRT);
                             linha.RMMG *= linha.PercHorario;
                         }

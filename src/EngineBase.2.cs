@@ -295,12 +295,13 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						}
 
 						// Calcular a duração final, no caso de ausências no ano anterior com continuação no agora
-						if (currFuncAndYear.Item1 != proc.Funcionario || (currFuncAndYear.Item2 != proc.AnoRef && currFuncAndYear.Item3 != proc.PeriodoRef)) {
+						if (currFuncAndYear.Item1 != proc.Funcionario || (currFuncAndYear.Item2 != proc.AnoRef || currFuncAndYear.Item3 != proc.PeriodoRef)) {
 							currFuncAndYear = new Tuple<string, int, int, double>(proc.Funcionario, proc.AnoRef, proc.PeriodoRef, proc.Duracao);
-						} else { // no caso do funcionário ser o mesmo e o ano da duração anterior for o ano corrente
+						} else { // no caso do funcionário, do ano e do período de referência serem os da linha anterior; o acumulado fica no máximo em 30
 							currFuncAndYear = new Tuple<string, int, int, double>(currFuncAndYear.Item1, currFuncAndYear.Item2, currFuncAndYear.Item3, currFuncAndYear.Item4 + proc.Duracao);
 							if (currFuncAndYear.Item4 > 30) {
 								proc.Duracao -= (currFuncAndYear.Item4 - 30.0);
+								currFuncAndYear = new Tuple<string, int, int, double>(currFuncAndYear.Item1, currFuncAndYear.Item2, currFuncAndYear.Item3, 30.0);
 							}
 						}
 

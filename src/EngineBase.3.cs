@@ -502,7 +502,7 @@ DECLARE @NProc INT;         SET @NProc = {6};
 DECLARE @Aus NVARCHAR(20);  SET @Aus = '{7}'
 
 DECLARE @Data DATETIME;     SET @Data = CONVERT(datetime, ('01-' + CAST(@Mes AS varchar) + '-' + CAST(@Ano AS varchar)), 105)
-DECLARE @Horario NVARCHAR(6); SET @Horario = (SELECT TOP 1 FH.HORARIO FROM {0}..FuncHorarios FH WHERE FH.Funcionario = @Func AND FH.DataInicio <= @Data ORDER BY FH.DataInicio DESC)
+DECLARE @Horario NVARCHAR(6);
 
 DECLARE @HorasDIA FLOAT;
 DECLARE @Horas FLOAT;       SET @Horas = 0;
@@ -510,7 +510,8 @@ DECLARE @HorasFalta FLOAT;  SET @HorasFalta = 0;
 
 WHILE MONTH(@Data) = @Mes
 BEGIN
-	SET @HorasDIA = (SELECT CASE DATEPART(DW, @Data) WHEN 1 THEN Horas7 WHEN 2 THEN Horas1 WHEN 3 THEN Horas2 WHEN 4 THEN Horas3 WHEN 5 THEN Horas4 WHEN 6 THEN Horas5 WHEN 7 THEN Horas6 ELSE TotalHoras / 5 END FROM {0}..HorariosTrabalho H WHERE H.Horario = @Horario)
+	IF @Horario IS NULL SET @Horario = (SELECT TOP 1 FH.HORARIO FROM {0}..FuncHorarios FH WHERE FH.Funcionario = @Func AND FH.DataInicio <= @Data ORDER BY FH.DataInicio DESC)
+	SET @HorasDIA = ISNULL((SELECT CASE DATEPART(DW, @Data) WHEN 1 THEN Horas7 WHEN 2 THEN Horas1 WHEN 3 THEN Horas2 WHEN 4 THEN Horas3 WHEN 5 THEN Horas4 WHEN 6 THEN Horas5 WHEN 7 THEN Horas6 ELSE TotalHoras / 5 END FROM {0}..HorariosTrabalho H WHERE H.Horario = @Horario), 0)
 	SET @Horas = @Horas + @HorasDIA
 	IF EXISTS(SELECT * FROM {0}..CadastroFaltas CF INNER JOIN {0}..TiposAusenciaFaltas TAF ON CF.Falta = TAF.Falta AND TAF.Ausencia = @Aus WHERE CF.Funcionario = @Func AND CF.NumProc = @NProc AND CF.ORIGEM = 11 AND CF.Data = @Data AND CF.DATA BETWEEN @AusIni AND @AusFim )
 	BEGIN
@@ -533,7 +534,8 @@ SELECT HorasMes = @Horas, HorasFalta = @HorasFalta
             var dtParcial = GetData(company.Codigo, sqlParcial);
             // The script always ends with a single SELECT, so one row is expected. HorasMes sums
             // the scheduled hours for every day of the month, and HorasFalta sums only the days
-            // with an origin-11 absence inside the absence range.
+            // with an origin-11 absence inside the absence range. The schedule is the one in force
+            // on the first day of the month; days before a later first schedule count no hours.
             DataRow row = dtParcial.Rows[0];
             horasMes = Convert.ToDouble(row[0]);
             horasFalta = Convert.ToDouble(row[1]);

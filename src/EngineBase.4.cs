@@ -94,12 +94,12 @@ AND M.Ano = {0} AND M.MesFiscal = {1}", year, month));
         public virtual void RemoveEncargosSegSocial(UpdateIsencoesParameters parameters, ProgressChangedEventHandler progress, CancelEventArgs cancelArgs)
         {
             // Step is per movement count but is added once per worker, so the bar usually ends
-            // well short of 100. No movements throws DivideByZeroException.
-            var quantidade = (int)(100 / parameters.Movimentos.Count());
+            // well short of 100.
+            var quantidade = 100.0 / parameters.Movimentos.Count();
             StringBuilder errors = new StringBuilder();
             int errorCount = 0;
             double progressValue = 0;
-            quantidade = (int)(100 / parameters.Movimentos.Count());
+            quantidade = 100.0 / parameters.Movimentos.Count();
             var mesMapa = string.Format("{0:0000}{1:00}", parameters.DataDRI.Year, parameters.DataDRI.Month);
 
             foreach (var cm in parameters.Movimentos.GroupBy(m => m.Empresa))
@@ -221,12 +221,12 @@ AND M.Ano = {0} AND M.Mesfiscal = {1} AND M.Funcionario = '{2}'", parameters.Ano
                             if (cancelArgs != null && cancelArgs.Cancel)
                                 throw new OperationCanceledException();
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (!(ex is OperationCanceledException))
                         {
                             Trace.TraceError(string.Format("Erro ao remover encargos na empresa {0} para o funcionário {1}: {2}", company.Codigo, fm.Key, ex.Message));
-                            // Any worker failure, cancellation included, stops the remaining
-                            // workers of this company and is reported as a company error; later
-                            // companies still run.
+                            // Any worker failure stops the remaining workers of this company and is
+                            // reported as a company error; later companies still run. Cancellation
+                            // passes through both catches and ends the run.
                             throw new Exception(string.Format("Funcionário {0}: {1}.", fm.Key, ex.Message), ex);
                         }
                     }
@@ -237,7 +237,7 @@ AND M.Ano = {0} AND M.Mesfiscal = {1} AND M.Funcionario = '{2}'", parameters.Ano
 
                     System.Diagnostics.Trace.TraceInformation(string.Format("{0} - UpdateEncargosSS", company.Codigo));
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     errors.AppendLine(string.Format("{0} - Erro ao efetuar correção: {1}.", company.Codigo, ex.Message));
                     errorCount++;

@@ -24,7 +24,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
             StringBuilder errors = new StringBuilder();
             int countErrors = 0;
 
-            double perc = 100 / parameters.Movimentos.Count();
+            double perc = 100.0 / parameters.Movimentos.Count();
             double acc = 0;
             string mesMapa = string.Format("{0:0000}{1:00}", parameters.Ano, parameters.Mes);
             // Key of the previous declaration month, in yyyyMM form.
@@ -236,12 +236,12 @@ AND M.Ano = {0} AND M.Mesfiscal = {1} AND M.Funcionario = '{2}'", parameters.Ano
                             progress?.Invoke(this, new ProgressChangedEventArgs((int)acc, company.Codigo));
 
                             // Cancellation is checked only after the employee's changes have been
-                            // sent. The exception is wrapped below and recorded as an error for
-                            // this company, and the remaining companies are still processed.
+                            // sent. The exception passes both catches below and ends the run, so
+                            // the remaining companies are not processed.
                             if (cancelArgs != null && cancelArgs.Cancel)
                                 throw new OperationCanceledException();
                         }
-                        catch (Exception exc)
+                        catch (Exception exc) when (!(exc is OperationCanceledException))
                         {
                             Trace.TraceError($"Erro ao remover encargos na empresa {company.Codigo} para o funcionário {funcGrp.Key}: {exc.Message}");
                             // Rethrowing stops the remaining employees of this company and skips
@@ -256,7 +256,7 @@ AND M.Ano = {0} AND M.Mesfiscal = {1} AND M.Funcionario = '{2}'", parameters.Ano
                     Trace.TraceInformation(string.Format("{0} - UpdateEncargosSS", company.Codigo));
 
                 }
-                catch (Exception exc)
+                catch (Exception exc) when (!(exc is OperationCanceledException))
                 {
                     errors.AppendLine($"{company.Codigo} - Erro ao efetuar correção: {exc.Message}.");
                     countErrors++;

@@ -36,7 +36,8 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
             {
                 // Each payroll line is repeated once for every lay-off record overlapping its
                 // period. DuracaoLayOff counts the overlap inclusively, so days 5 to 14 give 10.
-                // SSTX takes the most recent rate on or before its date.
+                // SSTX takes the most recent rate on or before the first day of the processed
+                // month.
                 sql = @"
 SELECT M.Funcionario, F.Nome, M.NumProc, M.IdLinha, M.CodMov, ValorIliquido = M.Valor
 , DuracaoLayOff = DATEDIFF(DAY, CASE WHEN FCB.DataInicial > P.DataInicio THEN FCB.DataInicial ELSE P.DataInicio END, CASE WHEN FCB.DataFinal < P.DataFim THEN FCB.DataFinal ELSE P.DataFim END) + 1
@@ -64,7 +65,7 @@ FROM MovimentosFuncionarios M
 				(
 					SELECT SegSocial, PercEmpresa, PercFuncionario, ROWNO = ROW_NUMBER() OVER (PARTITION BY SegSocial ORDER BY DataAplicacao DESC)
 					FROM SegSocialDescontos 
-					WHERE DataAplicacao <= CONVERT(DATETIME, CAST(2021 * 10000 + 3 * 100 + 1 AS NVARCHAR(8)), 112)
+					WHERE DataAplicacao <= CONVERT(DATETIME, CAST({1} * 10000 + {2} * 100 + 1 AS NVARCHAR(8)), 112)
 				) SSTX ON SSTX.ROWNO = 1 AND M.SegSocial = SSTX.SegSocial
 WHERE M.TipoTabela = 1 AND M.TipoVenc IN (2, 3)
 AND M.Ano = {1} AND M.MesFiscal = {2}
@@ -363,9 +364,10 @@ EXEC STD_DropTempTable '#TMPIS'";
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
-                    // The error is recorded, and the loop moves on to the next company.
+                    // The error is recorded, and the loop moves on to the next company;
+                    // cancellation ends the run.
                     sb.AppendLine($"Ocorreu um erro ao ler os dados para a empresa {company.Codigo}: {ex.Message}.");
                 }
 

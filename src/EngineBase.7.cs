@@ -255,10 +255,11 @@ WHERE M.CalculoDiferidoActivo = 0 AND M.Ano = @Ano AND M.MesFiscal = @Mes AND FL
                             throw new OperationCanceledException();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     // A failure is recorded in avisos and the loop goes on to the next company;
-                    // lines already added for that company stay in the list.
+                    // lines already added for that company stay in the list. Cancellation ends
+                    // the run.
                     sbErros.AppendLine(string.Format("Ocorreu um erro ao ler os dados para a empresa {0}: {1}.", company.Codigo, ex.Message));
                 }
 
@@ -333,11 +334,12 @@ WHERE M.CalculoDiferidoActivo = 0 AND M.Ano = @Ano AND M.MesFiscal = @Mes AND FL
             // right after the merge UPDATE, so the delete runs only when some group had more than
             // one row. DiasTrabalho is summed with its sign and stored as an absolute value capped
             // at 30, with the sign in SinalDias: 20 and a '-' 5 give 15 with sign '0'. A ValorRem
-            // of 1234.56 is written to ValorRemTxt as 000123456.
+            // of 1234.56 is written to ValorRemTxt as 000123456, and one of -1234.56 the same, with
+            // its sign in SinalRem.
             query += @"
 UPDATE C SET
 	C.ValorRem					= A.ValorRem,
-	C.ValorRemTxt				= CASE WHEN A.ValorRem < 0 THEN '-' ELSE '' END + REPLACE(STR(A.ValorRem * 100, 9, 0),' ','0'),
+	C.ValorRemTxt				= REPLACE(STR(ABS(A.ValorRem) * 100, 9, 0),' ','0'),
 	C.ValorContribFuncionario	= A.ValorContribFuncionario,
 	C.ValorContribEmpresa		= A.ValorContribEmpresa,
 	C.NumDiasIsento				= A.NumDiasIsento,
@@ -508,7 +510,7 @@ GROUP By TaxaEmpresa, TaxaNormal, TaxaFuncionario
                     if (cancelArgs != null && cancelArgs.Cancel)
                         throw new OperationCanceledException();
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     sbErros.AppendLine(string.Format("Ocorreu um erro ao ler os dados para a empresa {0}: {1}.", company.Codigo, ex.Message));
                 }

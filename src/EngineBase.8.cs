@@ -199,8 +199,8 @@ WHERE CS.TaxaEmpresa < T.TaxaReduzida AND Nome LIKE '¶%'";
 
         /// <summary>
         /// Where the 'P' rows of one employee and remuneration month add up to more than 30 days,
-        /// counting '-' rows as negative, the excess is subtracted from the row with the most days.
-        /// Rows of 22 and 12 days (34) become 18 and 12. Totals of 30 or less are left alone.
+        /// counting '-' rows as negative, the excess is subtracted from the 'P' row with the most
+        /// days. Rows of 22 and 12 days (34) become 18 and 12. Totals of 30 or less are left alone.
         /// </summary>
         private void Fix30Dias(Company company, int ano, int mes)
         {
@@ -216,9 +216,9 @@ INNER JOIN (
 	SELECT *
 	FROM (
 		SELECT Funcionario, DataRemuneracao, Chave, DiasTrabalho
-				, RowNo = ROW_NUMBER() OVER (PARTITION BY Funcionario, DataRemuneracao ORDER BY Funcionario, DataRemuneracao, DiasTrabalho DESC)
+				, RowNo = ROW_NUMBER() OVER (PARTITION BY Funcionario, DataRemuneracao ORDER BY Funcionario, DataRemuneracao, CASE WHEN SinalDias = '-' THEN -1 ELSE 1 END * DiasTrabalho DESC)
 		FROM	CadastroSegSocial 
-		WHERE	MesMapa = '{0:0000}{1:00}'
+		WHERE	MesMapa = '{0:0000}{1:00}' AND Natureza = 'P'
 	) x WHERE RowNo = 1 ) Keys ON CSS.Funcionario = Keys.Funcionario AND CSS.DataRemuneracao = Keys.DataRemuneracao AND CSS.Chave = Keys.Chave
 WHERE CSS.MesMapa = '{0:0000}{1:00}' ", ano, mes));
         }
@@ -314,7 +314,7 @@ ORDER BY F.Codigo
 
                 //Done Update Progress
                 if (progress != null)
-                    progress(this, new ProgressChangedEventArgs((workDone++) * 100 / companies.Count(), company));
+                    progress(this, new ProgressChangedEventArgs((++workDone) * 100 / companies.Count(), company));
             }
         }
 

@@ -117,7 +117,7 @@ namespace DRAROTRO.HumanResources.SS2020.Entities
 
         // The columns GetListUpdate writes, each with its value in the arguments it formats.
         private static readonly string[] colunas = { "ValorRem", "ValorRemTxt", "SinalRem", "DiasTrabalho", "SinalDias", "Natureza", "TaxaEmpresa", "ValorContribEmpresa" };
-        private static readonly string[] valores = { "{0}", "CASE WHEN {0} < 0 THEN '-' ELSE '' END + REPLACE(STR({0} * 100, 9, 0),' ','0')", "CASE WHEN {0} < 0 THEN '-' ELSE '0' END",
+        private static readonly string[] valores = { "{0}", "REPLACE(STR(ABS({0}) * 100, 9, 0),' ','0')", "CASE WHEN {0} < 0 THEN '-' ELSE '0' END",
             "{1}", "'{2}'", "'{3}'", "{4}", "{0} * {4} / 100" };
         // The columns an added line copies from the row it was split from.
         private const string copiadas = "SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario"

@@ -75,8 +75,10 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Contains("SET ValorSegSocialEntPatronal = 119 WHERE", batch);
             Assert.Contains("SET ValorRem = 0, ", batch);
             Assert.Contains("DiasTrabalho = 30, SinalDias = '0', Natureza = 'R', TaxaEmpresa = 23.75, ", batch);
-            Assert.Contains("1000, CASE WHEN 1000 < 0", batch);
+            Assert.Contains("1000, REPLACE(STR(ABS(1000) * 100", batch);
             Assert.Equal(2, engine.Databases["A"].Statements.Count);
+            // Cancelled, the run ends after the company in progress instead of counting it a failure.
+            Assert.Throws<OperationCanceledException>(() => engine.RemoveEncargosSegSocial(parameters, null, new CancelEventArgs { Cancel = true }));
         }
 
         private static LinhaProcIsentarIncExtra Incentivo(DateTime dataInicial, DateTime dataFinal, string natureza, decimal valorSujeito)
@@ -134,6 +136,29 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Contains(", 9, '0', 'P', 11.9, 420 * 11.9 / 100, '202103', '202103', ", batch);
         }
 
+        [Fact]
+        public void RemoveEncargosSegSocialIncExtraAdvancesAShareAnEmployeeAndStopsWhenCancelled()
+        {
+            var engine = Engine("A", "B");
+            var movimentos = new[] { "001", "002", "003" }.Select(funcionario =>
+            {
+                var incentivo = Incentivo(new DateTime(2021, 3, 1), new DateTime(2021, 3, 12), "R", 1000);
+                incentivo.Funcionario = funcionario;
+                return incentivo;
+            }).ToList();
+            var parameters = new RemoveIsencoesIncExtraParameters { Movimentos = movimentos, Ano = 2021, Mes = 3 };
+            var progress = new List<int>();
+
+            engine.RemoveEncargosSegSocialIncExtra(parameters, Progress(progress), null);
+
+            // A third for each employee, then the company's realignment.
+            Assert.Equal(new[] { 33, 66, 100, 100 }, progress);
+            movimentos.Add(Incentivo(new DateTime(2021, 3, 1), new DateTime(2021, 3, 12), "R", 1000));
+            movimentos[3].Empresa = "B";
+            Assert.Throws<OperationCanceledException>(() => engine.RemoveEncargosSegSocialIncExtra(parameters, null, new CancelEventArgs { Cancel = true }));
+            Assert.Empty(engine.Databases["B"].Statements);
+        }
+
         private const string Isentar = "Funcionario,Nome,NumProc,IdLinha,CodMov,ValorIliquido,ValorSujeitoSegSocial,Natureza,PercentagemEmpresa,Chave,AnoReferencia,MesFiscalReferencia,TipoVenc,ValorSegSocialEntPatronal"
             + ",CalculoDiferidoActivo,Origem,TemDesconto,ValorDescontado,ValorPago,DuracaoTrabLayoff";
 
@@ -185,6 +210,7 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.True(linhas[0].Selected);
             Assert.StartsWith("Ocorreu um erro ao ler os dados para a empresa X: ", avisos);
             Assert.Contains("AND M.Ausencia IS NULL", engine.Databases["A"].Queries.Single());
+            Assert.Throws<OperationCanceledException>(() => engine.GetLinhasIsentar(IsentarParameters(TipoOperacaoIsentar.Isentar, "A", "X"), out avisos, null, new CancelEventArgs { Cancel = true }));
         }
 
         [Fact]
@@ -198,7 +224,10 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
                 new object[] { "002", "Rui", 6, (short)2, "R1", 1500.0, 10, 23.75, 1500.0, 178.0, (short)2, "F", (short)2021, (short)3, 50.0, 0 }));
             string avisos;
 
-            var linhas = engine.GetLinhasIsentar(IsentarParameters(TipoOperacaoIsentar.ProporcionalSubsidios, "A"), out avisos, null, null);
+            var parameters = IsentarParameters(TipoOperacaoIsentar.ProporcionalSubsidios, "A");
+            parameters.Mes = 4;
+
+            var linhas = engine.GetLinhasIsentar(parameters, out avisos, null, null);
 
             Assert.Equal(2, linhas.Count);
             Assert.Equal(12, linhas[0].DiasPropLayoff);
@@ -207,6 +236,8 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Equal(5, linhas[1].DiasPropLayoff);
             Assert.False(linhas[1].Selected);
             Assert.Contains("no funcionário 002 a remuneração R1 encontra-se com encargo já reduzido", avisos);
+            // The rates are those in force in the processed month.
+            Assert.Contains("DataAplicacao <= CONVERT(DATETIME, CAST(2021 * 10000 + 4 * 100 + 1 ", engine.Databases["A"].Queries.Single());
         }
 
         [Fact]
@@ -242,6 +273,7 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Contains("SET @Ano = 2021; SET @Mes = 3; SET @SubMag = 0;", query);
             Assert.Contains("UNION ALL", query);
             Assert.Contains("FCB.Ausencia IN  ('LO')", query);
+            Assert.Throws<OperationCanceledException>(() => engine.GetLinhasIsentarIncExtra(parameters, out avisos, null, new CancelEventArgs { Cancel = true }));
         }
 
         [Fact]
@@ -293,6 +325,7 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Equal(2, linha.NumLinhasReduzidas);
             Assert.StartsWith("Ocorreu um erro ao ler os dados para a empresa X: ", avisos);
             Assert.Contains("CSS.Ano = 2021 AND CSS.MesMapa = '202103'", engine.Databases["A"].Queries.Single());
+            Assert.Throws<OperationCanceledException>(() => engine.GetLinhasGerarDR(parameters, out avisos, null, new CancelEventArgs { Cancel = true }));
         }
 
         private static GerarDRParameters GerarDRParameters(bool commit, bool singleFile, string folderOrFileName)

@@ -143,6 +143,21 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Equal(0, proc.CompensacaoRetribAdicional);
         }
 
+        [Fact]
+        public void GetProcAF2021CapsThePartTimeDaysOfEachReferencePeriodAt30()
+        {
+            var engine = Engine("A");
+            // Tuesday 2 to Sunday 21: 20 days of February, then three times 20 days of March.
+            var fevereiro = With(LinhaAF, "RegimeParcial", 1, "PeriodoReferencia", 2, "FaltaInicial", new DateTime(2021, 2, 2), "FaltaFinal", new DateTime(2021, 2, 21));
+            var marco = With(LinhaAF, "RegimeParcial", 1, "FaltaInicial", new DateTime(2021, 3, 2), "FaltaFinal", new DateTime(2021, 3, 21));
+            engine.Databases["A"].Answer("RetribuicaoNormalDez2020", Rows(fevereiro, marco, marco, marco));
+            string avisos;
+
+            var procs = engine.GetProcAF2021(Companies("A"), 2021, 3, false, false, Ausencias, out avisos, NoProgress, new CancelEventArgs());
+
+            Assert.Equal(new[] { 20.0, 20, 10, 0 }, procs.Select(p => p.Duracao));
+        }
+
         private static LinhaProcApoioRetoma Retoma(object[] row, PercentagemQuebraFaturacaoEnumeration quebra, out string avisos)
         {
             var engine = Engine("A");

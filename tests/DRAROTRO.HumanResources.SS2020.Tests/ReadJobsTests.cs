@@ -72,7 +72,7 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
             Assert.Equal(new[] { "001", "002" }, employees.Select(e => e.Codigo));
             Assert.Equal(new[] { "A", "B" }, employees[0].AssociatedCompanies.Select(c => c.Codigo));
             Assert.Equal("Rui", employees[1].Nome);
-            Assert.Equal(new[] { 0, 50 }, progress);
+            Assert.Equal(new[] { 50, 100 }, progress);
             Assert.Contains("FROM DBA..Funcionarios F WHERE DataAdmissao <= '2021-03-31'", engine.Databases["A"].Queries.Single());
         }
 

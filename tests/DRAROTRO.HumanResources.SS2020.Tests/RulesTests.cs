@@ -138,17 +138,17 @@ namespace DRAROTRO.HumanResources.SS2020.Tests
 
                 Assert.Equal(new[]
                 {
-                    "UPDATE CadastroSegSocial SET ValorRem = 599.5, ValorRemTxt = CASE WHEN 599.5 < 0 THEN '-' ELSE '' END + REPLACE(STR(599.5 * 100, 9, 0),' ','0'), SinalRem = CASE WHEN 599.5 < 0 THEN '-' ELSE '0' END, DiasTrabalho = 18, SinalDias = '0', Natureza = 'R''', TaxaEmpresa = 23.75, ValorContribEmpresa = 599.5 * 23.75 / 100 WHERE Chave = 1 AND MesMapa = '202103';",
-                    "UPDATE CadastroSegSocial SET ValorRem = 1234.5, ValorRemTxt = CASE WHEN 1234.5 < 0 THEN '-' ELSE '' END + REPLACE(STR(1234.5 * 100, 9, 0),' ','0'), SinalRem = CASE WHEN 1234.5 < 0 THEN '-' ELSE '0' END, DiasTrabalho = 3, SinalDias = '-', Natureza = '6', TaxaEmpresa = 23.75, ValorContribEmpresa = 1234.5 * 23.75 / 100 WHERE Chave = 2 AND MesMapa = '202103';",
+                    "UPDATE CadastroSegSocial SET ValorRem = 599.5, ValorRemTxt = REPLACE(STR(ABS(599.5) * 100, 9, 0),' ','0'), SinalRem = CASE WHEN 599.5 < 0 THEN '-' ELSE '0' END, DiasTrabalho = 18, SinalDias = '0', Natureza = 'R''', TaxaEmpresa = 23.75, ValorContribEmpresa = 599.5 * 23.75 / 100 WHERE Chave = 1 AND MesMapa = '202103';",
+                    "UPDATE CadastroSegSocial SET ValorRem = 1234.5, ValorRemTxt = REPLACE(STR(ABS(1234.5) * 100, 9, 0),' ','0'), SinalRem = CASE WHEN 1234.5 < 0 THEN '-' ELSE '0' END, DiasTrabalho = 3, SinalDias = '-', Natureza = '6', TaxaEmpresa = 23.75, ValorContribEmpresa = 1234.5 * 23.75 / 100 WHERE Chave = 2 AND MesMapa = '202103';",
                     "INSERT INTO CadastroSegSocial (SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
                         + ", ValorRem, ValorRemTxt, SinalRem, DiasTrabalho, SinalDias, Natureza, TaxaEmpresa, ValorContribEmpresa, MesMapa, DataRemuneracao, TaxaFuncionario, ValorContribFuncionario, ValorIsentoSubsAlim, NumDiasIsento, ValorSeguros)"
                         + " SELECT SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
-                        + ", 400.5, CASE WHEN 400.5 < 0 THEN '-' ELSE '' END + REPLACE(STR(400.5 * 100, 9, 0),' ','0'), CASE WHEN 400.5 < 0 THEN '-' ELSE '0' END, 12, '0', 'R''', 11.9, 400.5 * 11.9 / 100"
+                        + ", 400.5, REPLACE(STR(ABS(400.5) * 100, 9, 0),' ','0'), CASE WHEN 400.5 < 0 THEN '-' ELSE '0' END, 12, '0', 'R''', 11.9, 400.5 * 11.9 / 100"
                         + ", '202103', '202103', 11, 400.5 * 11 / 100, 0, 0, 0 FROM CadastroSegSocial WHERE Chave = 1;",
                     "INSERT INTO CadastroSegSocial (SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
                         + ", ValorRem, ValorRemTxt, SinalRem, DiasTrabalho, SinalDias, Natureza, TaxaEmpresa, ValorContribEmpresa, MesMapa, DataRemuneracao, TaxaFuncionario, ValorContribFuncionario, ValorIsentoSubsAlim, NumDiasIsento, ValorSeguros)"
                         + " SELECT SegSocial, TiposProcessamento, Estabelecimento, NumContribuinteEstab, Funcionario, Nome, DataNascimento, TipoBeneficiario, NumBeneficiario, Ano, DescargaCC, CodEstabSS, CodigoTaxaSS, IDApolice, Profissao, Editado"
-                        + ", 0, CASE WHEN 0 < 0 THEN '-' ELSE '' END + REPLACE(STR(0 * 100, 9, 0),' ','0'), CASE WHEN 0 < 0 THEN '-' ELSE '0' END, 0, '0', 'R', 11.9, 0 * 11.9 / 100"
+                        + ", 0, REPLACE(STR(ABS(0) * 100, 9, 0),' ','0'), CASE WHEN 0 < 0 THEN '-' ELSE '0' END, 0, '0', 'R', 11.9, 0 * 11.9 / 100"
                         + ", '202103', '202101', 11, 0 * 11 / 100, 0, 0, 0 FROM CadastroSegSocial WHERE Chave = 1;",
                     "DELETE FROM CadastroSegSocial WHERE Chave = 3 AND MesMapa = '202103';",
                 }, sql);
