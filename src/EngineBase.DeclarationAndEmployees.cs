@@ -103,9 +103,9 @@ WHERE CS.TaxaEmpresa < T.TaxaReduzida AND Nome LIKE '¶%'";
                 BeginTransaction();
                 try
                 {
-                    // Order matters: employer rates are reset before names are rewritten on line
-                    // 98, because both rate updates pick their rows by the '®' or '¶' prefix on
-                    // Nome, and that prefix is lost once names are copied back from Funcionarios.
+                    // Order matters: employer rates are reset before names are rewritten, because
+                    // both rate updates pick their rows by the '®' or '¶' prefix on Nome, and
+                    // that prefix is lost once names are copied back from Funcionarios.
                     UpdateData(mapa.Company, string.Format(repor30DiasEmpresaSql, parameters.Ano, parameters.Mes));
                     UpdateData(mapa.Company, string.Format(repor10DiasEmpresaSql, parameters.Ano, parameters.Mes));
 

@@ -16,7 +16,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 		/// </summary>
 		public List<Processamento> GetProcAF2021(List<Company> companies, int Ano, int mes, bool monoparental, bool fixFev28, IEnumerable<string> ausencias, out string avisos, ProgressChangedEventHandler progress, CancelEventArgs cancelArgs) {
 			string query = string.Empty;
-			// On line 900 of the public product line, the reference pay is summed from the
+			// On version 900 of the public product line, the reference pay is summed from the
 			// base-salary and seniority codes in ParametrosRHP. Every other setup sums the codes
 			// linked to the absence in ComplementosBaixaRem. Only the second query has the {4}
 			// slot for the optional CDU column.
