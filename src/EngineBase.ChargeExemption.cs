@@ -99,7 +99,6 @@ AND M.Ano = {0} AND M.MesFiscal = {1}", year, month));
             StringBuilder errors = new StringBuilder();
             int errorCount = 0;
             double progressValue = 0;
-            quantidade = 100.0 / parameters.Movimentos.Count();
             var mesMapa = string.Format("{0:0000}{1:00}", parameters.DataDRI.Year, parameters.DataDRI.Month);
 
             foreach (var cm in parameters.Movimentos.GroupBy(m => m.Empresa))
@@ -118,7 +117,6 @@ AND M.Ano = {0} AND M.MesFiscal = {1}", year, month));
                         {
 
                             var sbQuery = new StringBuilder();
-                            var movimento = fm.First();
                             // Loaded once per worker so every movement's move is applied to the
                             // same in-memory lines before one combined update.
                             var linhasCadastro = ListaLinhasCadastro(company, fm.Key, mesMapa);
@@ -126,7 +124,7 @@ AND M.Ano = {0} AND M.MesFiscal = {1}", year, month));
                             foreach (var movFunc in fm)
                             {
                                 var mesReferencia = string.Format("{0:0000}{1:00}", movFunc.AnoRef, movFunc.MesRef);
-                                double valorEncargo = movFunc.ValorEncargo;
+                                double valorEncargo;
 
                                 if (movFunc.TemDesconto)
                                 {

@@ -77,8 +77,6 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
         /// </summary>
         public virtual List<LinhaProcLayoff> GetLayoffProcessings(IEnumerable<Company> companies, int ano, int mes, IEnumerable<string> ausencias, bool propLimHorasCompleto, bool parciaisUsaRegraSS, bool usarRegrasCodTrab, bool fixFev28, ProgressChangedEventHandler progress, CancelEventArgs cancelArgs, out string avisos) {
             var sbAvisos = new StringBuilder();
-            // An empty company list gives a null code and an empty result.
-            var moedacontabilidade = companies.FirstOrDefault()?.Codigo;
             var list = new List<LinhaProcLayoff>();
             LinhaProcLayoff linha = null;
             // Each company gets an equal share of the 0–100 progress range, e.g. 4 companies give
@@ -159,16 +157,14 @@ WHERE M.Ano = {ano} AND M.Origem IN (11,7,21) AND M.MesFiscal = {mes} AND M.Ause
                 // loop body never runs, so it is never used.
                 var lineStepSize = stepSize / dt.Rows.Count;
                 var lineStepProgress = 0d;
-                var msgAviso = new StringBuilder();
                 foreach(DataRow row in dt.Rows) {
-                    var duracao = Convert.ToDouble(row["Dias"]);
                     list.Add(linha = new LinhaProcLayoff { Empresa = company.Codigo, Funcionario = Convert.ToString(row["Funcionario"]),
                             Nome = Convert.ToString(row["Nome"]), ValorAtual = Convert.ToDouble(row["Valor"]),
                             NumProc = Convert.ToInt32(row["NumProc"]), TxSS = Math.Round(Convert.ToDouble(row["TxSS"]), 3), IdLinha = Convert.ToInt32(row["IdLinha"]), 
                             AnoRef = Convert.ToInt32(row["AnoReferencia"]), PeriodoRef = Convert.ToInt32(row["PeriodoReferencia"]), Parcial = Convert.ToInt32(row["RegimeParcial"]) == 1,
                             Situacao = Convert.ToString(row["Situacao"]), TipoSituacao = Convert.ToInt32(row["Tipo"]), MOE = Convert.ToBoolean(row["PertenceOrgaosSoc"]),
                             RMMG = DaRmmg(Convert.ToInt32(row["AnoReferencia"]), Convert.ToInt32(row["DomicilioFiscal"])),
-                            Duracao = duracao, PercLayoff = Convert.ToDouble(row["PercLayoff"]) / 100, DiasPeriodo = Convert.ToDouble(row["DiasProcessamentoFixo30"]), Remuneracao = Convert.ToString(row["CodMov"]),
+                            Duracao = Convert.ToDouble(row["Dias"]), PercLayoff = Convert.ToDouble(row["PercLayoff"]) / 100, DiasPeriodo = Convert.ToDouble(row["DiasProcessamentoFixo30"]), Remuneracao = Convert.ToString(row["CodMov"]),
                             Tipo = (LinhaProcLayoff.eTipoRemuneracao)Convert.ToInt32(row["TipoRem"]) });
 
                     var horasHorario = Convert.ToDouble(row["HorasHorario"]); var horasIRT = Convert.ToDouble(row["HorasIRT"]);

@@ -196,10 +196,6 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 				string query2 = string.Format(query, comp.DBName, Ano, mes, String.Join("','", ausencias.Select(aus => (aus ?? string.Empty).Replace("'", "''"))), cduCol);
 
 				foreach (DataRow row in GetData(comp.Codigo, query2).Rows) {
-					double diasAus = 0;
-					if (!DBNull.Value.Equals(row["Dias"])) {
-						diasAus = Convert.ToDouble(row["Dias"]);
-					}
 					// RMMG depends on the reference year and fiscal domicile, so rows of the same
 					// employee can use different values. RMMGDia divides it by the fixed
 					// processing days, for example 665 / 30 = 22.17.

@@ -60,7 +60,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
                                         double fracaoValorTaxaReduz = 0;
                                         if (primeiroProc.Natureza == "P" || primeiroProc.Natureza == "2")
                                         {
-                                            var cadSeg = linhasCad.FirstOrDefault(l => l.Natureza == grupoPorNatureza.Key && l.DataRemuneracao == string.Format("{0:0000}{1:00}", grupoPorPeriodo.Key.Item1, grupoPorPeriodo.Key.Item2));
+                                            var cadSeg = linhasCad.FirstOrDefault(l => l.Natureza == grupoPorNatureza.Key && l.DataRemuneracao == mesMapaRef);
                                             if (cadSeg != null)
                                             {
                                                 fracaoValorTaxaReduz = (double)primeiroProc.Fracao * cadSeg.DiasTrabalho;
@@ -173,7 +173,6 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
                             }
 
 
-                            string mesMapaAtual = string.Format("{0:0000}{1:00}", parameters.Ano, parameters.Mes);
                             foreach (var item in linhasCad)
                             {
                                 // Empty lines are deleted unless they belong to the current month
@@ -181,7 +180,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
                                 // exemption.
                                 if (item.ValorRem == 0 && item.DiasTrabalho == 0)
                                 {
-                                    if ((item.DataRemuneracao != mesMapaAtual || item.Natureza == "P") && item.ValorIsentoSubsAlim == 0)
+                                    if ((item.DataRemuneracao != mesMapa || item.Natureza == "P") && item.ValorIsentoSubsAlim == 0)
                                         item.SetDeleted();
                                 }
                                 else if (item.DiasTrabalho == 0 && item.Natureza == "P")

@@ -73,8 +73,6 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 				"INNER JOIN MovimentosFuncionarios M ON R.Remuneracao = M.CodMov " +
 				"WHERE M.TipoTabela = 1 AND M.Ano = {0} AND M.MesFiscal = {1}" +
 				"ORDER BY R.Remuneracao";
-			// An empty list gives a null code and an empty result.
-			var companyCode = companies.FirstOrDefault()?.Codigo;
 			var remunerations = new List<ParCodigoDescricao>();
 			var i = 0;
 			foreach (var company in companies)
