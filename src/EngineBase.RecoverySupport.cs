@@ -135,12 +135,10 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                         RendMensal = Convert.ToDouble(row["RetribuicaoNormal"])
                     });
 
-                    LinhaProcApoioRetoma linha1 = linha;
-
                     // Up to reference period 202009 the unworked share is paid at 2/3; from 202010
                     // on it is paid at 4/5. The same period key, year * 100 + period, drives the
                     // warnings below and the compensation fraction.
-                    if (linha1.AnoRef * 100 + linha1.PeriodoRef <= 202009)
+                    if (linha.AnoRef * 100 + linha.PeriodoRef <= 202009)
                     {
                         fraction = new Fraction(2, 3);
                     }
@@ -152,7 +150,7 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                     // Warning rules before October: the NaoIndicado and IgualOuSuperior75 options
                     // only produce a notice. With 40% the cap is 50% reduction, and with 60% the
                     // cap is 70%.
-                    if (linha1.AnoRef * 100 + linha1.PeriodoRef <= 202009)
+                    if (linha.AnoRef * 100 + linha.PeriodoRef <= 202009)
                     {
                         if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.NaoIndicado || parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior75)
                         {
@@ -160,16 +158,16 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                         }
                         else if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior40)
                         {
-                            if (linha1.PercLayoff > 0.5)
+                            if (linha.PercLayoff > 0.5)
                             {
-                                sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                             }
                         }
                         else
                         {
-                            if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior60 && linha1.PercLayoff > 0.7)
+                            if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior60 && linha.PercLayoff > 0.7)
                             {
-                                sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                             }
                         }
                     }
@@ -177,25 +175,25 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                     {
                         if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.NaoIndicado)
                         {
-                            if (linha1.PercLayoff > 0.33)
+                            if (linha.PercLayoff > 0.33)
                             {
-                                sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                             }
                         }
                         else
                         {
                             if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior40)
                             {
-                                if (linha1.PercLayoff > 0.4)
+                                if (linha.PercLayoff > 0.4)
                                 {
-                                    sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                    sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                                 }
                             }
                             else if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior60)
                             {
-                                if (linha1.PercLayoff > 0.6)
+                                if (linha.PercLayoff > 0.6)
                                 {
-                                    sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                    sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                                 }
                             }
                             else if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior75)
@@ -203,29 +201,29 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                                 // From reference period 202106 a 75% billing loss caps the
                                 // reduction at 75%, with the listed exceptions in the message.
                                 // Before that it caps at 100%, so only values above 1 warn.
-                                if (linha1.AnoRef * 100 + linha1.PeriodoRef >= 202106)
+                                if (linha.AnoRef * 100 + linha.PeriodoRef >= 202106)
                                 {
-                                    if (linha1.PercLayoff > 0.75)
+                                    if (linha.PercLayoff > 0.75)
                                     {
-                                        sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada, exceto para os setores de bares, discotecas, parques recreativos e fornecimento de eventos, onde o PNT pode ser reduzido até 100%, e para os restantes setores se a redução PNT indicada abranger apenas até 75% dos trabalhadores ao serviço, pode ser reduzido até 100%.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                        sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada, exceto para os setores de bares, discotecas, parques recreativos e fornecimento de eventos, onde o PNT pode ser reduzido até 100%, e para os restantes setores se a redução PNT indicada abranger apenas até 75% dos trabalhadores ao serviço, pode ser reduzido até 100%.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                                     }
                                 }
                                 else
                                 {
-                                    if (linha1.PercLayoff > 1)
+                                    if (linha.PercLayoff > 1)
                                     {
-                                        sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                        sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o funcionário {1} é superior à permitida em {2} considerando a quebra de faturação indicada.", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                                     }
                                 }
 
                                 // Members of statutory bodies (MOE) from 2021 get an extra check
                                 // at a 60% cap. It applies only inside the 75% branch, so it runs
                                 // in addition to the general warning above.
-                                if (linha1.AnoRef >= 2021 && linha1.MOE)
+                                if (linha.AnoRef >= 2021 && linha.MOE)
                                 {
-                                    if (linha1.PercLayoff > 0.6)
+                                    if (linha.PercLayoff > 0.6)
                                     {
-                                        sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o MOE {1} é superior à permitida em {2} (máx. 60%).", linha1.PercLayoff, linha1.Funcionario, new DateTime(linha1.AnoRef, linha1.PeriodoRef, 1).ToString("MMMM")));
+                                        sb.AppendLine(string.Format("A percentagem de redução PNT {0:P} para o MOE {1} é superior à permitida em {2} (máx. 60%).", linha.PercLayoff, linha.Funcionario, new DateTime(linha.AnoRef, linha.PeriodoRef, 1).ToString("MMMM")));
                                     }
                                 }
                             }
@@ -235,7 +233,7 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                     double percAUX;
                     double horasSemana = Convert.ToDouble(row["HorasHorario"]);
                     double horasFT = Convert.ToDouble(row["HorasIRT"]);
-                    if (linha1.Parcial)
+                    if (linha.Parcial)
                     {
 
                         if (parameters.ParciaisUsaRegraSS)
@@ -243,12 +241,12 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                             bool lOk = true;
                             if (DBNull.Value.Equals(row["FaltaInicial"]) || DBNull.Value.Equals(row["FaltaFinal"]))
                             {
-                                sb.AppendLine(string.Format("Não foi possivel determinar as faltas associadas à ausência do funcionário {0} na empresa {1}.", linha1.Funcionario, c.Codigo));
+                                sb.AppendLine(string.Format("Não foi possivel determinar as faltas associadas à ausência do funcionário {0} na empresa {1}.", linha.Funcionario, c.Codigo));
                                 lOk = false;
                             }
                             if (DBNull.Value.Equals(row["DataAusIniEfetiva"]) || DBNull.Value.Equals(row["DataAusFimEfetiva"]))
                             {
-                                sb.AppendLine(string.Format("Não foi possivel determinar a ausência total para o funcionário {0} na empresa {1}.", linha1.Funcionario, c.Codigo));
+                                sb.AppendLine(string.Format("Não foi possivel determinar a ausência total para o funcionário {0} na empresa {1}.", linha.Funcionario, c.Codigo));
                                 lOk = false;
                             }
 
@@ -304,7 +302,7 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
 
                                 // Calendar days inclusive of both ends, capped at 30. For example,
                                 // Saturday the 3rd to Sunday the 11th gives 9.
-                                linha1.Duracao = Math.Min(30, (dt2 - dt1).Duration().Days + 1);
+                                linha.Duracao = Math.Min(30, (dt2 - dt1).Duration().Days + 1);
                             }
                         }
                         else
@@ -313,37 +311,37 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                             // are zero, so the RMMG scaling below uses that default.
                             if (horasFT > 0)
                             {
-                                linha1.PercHorario = Math.Min(1, horasSemana / horasFT);
+                                linha.PercHorario = Math.Min(1, horasSemana / horasFT);
 
-                                extraData.AppendLine(string.Format("Coeficiente horário parcial vs completo {0:0.###} = {1:0.###}h horário / {2}h IRT", linha1.PercHorario, horasSemana, horasFT));
+                                extraData.AppendLine(string.Format("Coeficiente horário parcial vs completo {0:0.###} = {1:0.###}h horário / {2}h IRT", linha.PercHorario, horasSemana, horasFT));
                             }
 
                             double horasMes = 0, horasAusencia = 0;
-                            RecalculaLinhaParcialInterno(c, linha1.Funcionario, linha1.AnoRef, linha1.PeriodoRef, linha1.NumProc, Convert.ToDateTime(row["DataInicial"]), Convert.ToDateTime(row["DataFinal"]), Convert.ToString(row["Ausencia"]), out horasMes, out horasAusencia);
+                            RecalculaLinhaParcialInterno(c, linha.Funcionario, linha.AnoRef, linha.PeriodoRef, linha.NumProc, Convert.ToDateTime(row["DataInicial"]), Convert.ToDateTime(row["DataFinal"]), Convert.ToString(row["Ausencia"]), out horasMes, out horasAusencia);
                             // Six hours count as one day here. For example, 120 scheduled hours in
                             // the month gives DiasPeriodo = 20, which replaces the fixed-30 value
                             // from the query.
-                            linha1.DiasPeriodo = horasMes / 6;
-                            linha1.RMMG = linha1.RMMG * linha1.PercHorario;
+                            linha.DiasPeriodo = horasMes / 6;
+                            linha.RMMG = linha.RMMG * linha.PercHorario;
                             // Absence hours are converted with the same 6-hour day, rounded to 2
                             // decimals. For example, 45h becomes 7.5 days.
-                            linha1.Duracao = Math.Round(horasAusencia / 6, 2, MidpointRounding.AwayFromZero);
+                            linha.Duracao = Math.Round(horasAusencia / 6, 2, MidpointRounding.AwayFromZero);
                         }
 
                         // FixDuracao runs after the partial-time duration is set, so it sees the
                         // recalculated value.
-                        linha1.Duracao = Extensions.FixDuracao(linha1.AnoRef, linha1.PeriodoRef, linha1.Duracao);
+                        linha.Duracao = Extensions.FixDuracao(linha.AnoRef, linha.PeriodoRef, linha.Duracao);
                     }
                     else
                     {
-                        linha1.Duracao = Extensions.FixDuracao(linha1.AnoRef, linha1.PeriodoRef, linha1.Duracao);
+                        linha.Duracao = Extensions.FixDuracao(linha.AnoRef, linha.PeriodoRef, linha.Duracao);
                         // Only for full-time rows, and only when the option is set: adjusts the
                         // duration using the first and last absence dates. Any explanation it
                         // returns is added to the notes.
                         if (parameters.FixFev28)
                         {
                             string extraDataAux = null;
-                            linha1.Duracao = Extensions.FixDuracaoFev(row["FaltaInicial"], row["FaltaFinal"], linha1.Duracao, out extraDataAux);
+                            linha.Duracao = Extensions.FixDuracaoFev(row["FaltaInicial"], row["FaltaFinal"], linha.Duracao, out extraDataAux);
                             if (!string.IsNullOrWhiteSpace(extraDataAux))
                             {
                                 extraData.AppendLine(extraDataAux);
@@ -355,112 +353,112 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                         // infinite, so the cap gives 1.
                         if (parameters.PropLimHorasCompleto && horasSemana != horasFT)
                         {
-                            linha1.PercHorario = Math.Min(1, horasSemana / horasFT);
-                            linha1.RMMG = linha1.RMMG * linha1.PercHorario;
+                            linha.PercHorario = Math.Min(1, horasSemana / horasFT);
+                            linha.RMMG = linha.RMMG * linha.PercHorario;
 
-                            extraData.AppendLine(string.Format("Coeficiente horário = {0:0.###}h horário / {1}h IRT = {2:P}", horasSemana, horasFT, linha1.PercHorario));
+                            extraData.AppendLine(string.Format("Coeficiente horário = {0:0.###}h horário / {1}h IRT = {2:P}", horasSemana, horasFT, linha.PercHorario));
                         }
                     }
 
                     // DiasPeriodo of zero here gives Infinity or NaN, because this is
                     // floating-point division. For example, 900 / 30 = 30 per day, and 30 * 10
                     // days = 300.
-                    linha1.RetribNormalPorDia = linha1.RendMensal / linha1.DiasPeriodo;
-                    linha1.RetribNormal = linha1.RetribNormalPorDia * linha1.Duracao;
+                    linha.RetribNormalPorDia = linha.RendMensal / linha.DiasPeriodo;
+                    linha.RetribNormal = linha.RetribNormalPorDia * linha.Duracao;
 
                     // Minimum limit is the RMMG prorated to the absent days. For example, 635 / 30
                     // * 10 = 211.67.
-                    linha1.LimiteMin = linha1.RMMG / linha1.DiasPeriodo * linha1.Duracao;
+                    linha.LimiteMin = linha.RMMG / linha.DiasPeriodo * linha.Duracao;
 
-                    extraData.AppendLine(string.Format("Retribuição normal por dia = Rendimentos / dias do período = {0:C2} / {1} = {2:C2}", linha1.RendMensal, linha1.DiasPeriodo, linha1.RetribNormalPorDia));
-                    extraData.AppendLine(string.Format("Retribuição normal = Retribuição normal por dia * Duração = {0:C2} * {1} = {2:C2}", linha1.RetribNormalPorDia, linha1.Duracao, linha1.RetribNormal));
+                    extraData.AppendLine(string.Format("Retribuição normal por dia = Rendimentos / dias do período = {0:C2} / {1} = {2:C2}", linha.RendMensal, linha.DiasPeriodo, linha.RetribNormalPorDia));
+                    extraData.AppendLine(string.Format("Retribuição normal = Retribuição normal por dia * Duração = {0:C2} * {1} = {2:C2}", linha.RetribNormalPorDia, linha.Duracao, linha.RetribNormal));
 
-                    extraData.AppendLine(string.Format("Limite mínimo (ou RMMG proporcional) considerado = RMMG / dias do período * duração = {0:C2} / {1} * {2} = {3:C2}", linha1.RMMG, linha1.DiasPeriodo, linha1.Duracao, linha1.LimiteMin));
+                    extraData.AppendLine(string.Format("Limite mínimo (ou RMMG proporcional) considerado = RMMG / dias do período * duração = {0:C2} / {1} * {2} = {3:C2}", linha.RMMG, linha.DiasPeriodo, linha.Duracao, linha.LimiteMin));
 
                     // The maximum is taken from the prorated RMMG before LimiteMin is lowered
                     // below. This keeps the cap at 3 RMMG even when normal pay is smaller. For
                     // example, 211.67 * 3 = 635.
-                    double limMax = linha1.LimiteMin * 3d;
+                    double limMax = linha.LimiteMin * 3d;
 
-                    if (linha1.LimiteMin > linha1.RetribNormal)
+                    if (linha.LimiteMin > linha.RetribNormal)
                     {
-                        linha1.LimiteMin = linha1.RetribNormal;
-                        extraData.AppendLine(string.Format("NOTA: COMO RETRIBUICAO NORMAL É MENOR QUE O RMMG ENTÃO LIMITE MINIMO CONSIDERADO É O VALOR DA RETRIBUIÇÃO NORMAL = {0:C2}", linha1.LimiteMin));
+                        linha.LimiteMin = linha.RetribNormal;
+                        extraData.AppendLine(string.Format("NOTA: COMO RETRIBUICAO NORMAL É MENOR QUE O RMMG ENTÃO LIMITE MINIMO CONSIDERADO É O VALOR DA RETRIBUIÇÃO NORMAL = {0:C2}", linha.LimiteMin));
                     }
 
                     // The worked share is the remaining fraction. For example, with a 40%
                     // reduction, 300 * 0.6 = 180.
-                    linha1.RetribHorasTrab = linha1.RetribNormal * (1 - linha1.PercLayoff);
-                    extraData.AppendLine(string.Format("Vencimento de horas trabalhadas = Retribuição normal * % tempo trabalhado = {0:C2} * {1:P} = {2:C2}", linha1.RetribNormal, (1 - linha1.PercLayoff), linha1.RetribHorasTrab));
+                    linha.RetribHorasTrab = linha.RetribNormal * (1 - linha.PercLayoff);
+                    extraData.AppendLine(string.Format("Vencimento de horas trabalhadas = Retribuição normal * % tempo trabalhado = {0:C2} * {1:P} = {2:C2}", linha.RetribNormal, (1 - linha.PercLayoff), linha.RetribHorasTrab));
 
                     // Pay for the unworked hours is normal pay times the reduction times the
                     // fraction. For example, 300 * 0.4 * 4/5 = 96.
-                    percAUX = linha1.RetribNormal * linha1.PercLayoff * fraction.ToDouble();
-                    extraData.AppendLine(string.Format("Valor correspondente a {0} das horas não trabalhadas = Retribuição normal * % lay-off * fração de horas trabalhadas = {1:C2} * {2:P} * {0} = {3:C2}", fraction.ToString(), linha1.RetribNormal, linha1.PercLayoff, percAUX));
+                    percAUX = linha.RetribNormal * linha.PercLayoff * fraction.ToDouble();
+                    extraData.AppendLine(string.Format("Valor correspondente a {0} das horas não trabalhadas = Retribuição normal * % lay-off * fração de horas trabalhadas = {1:C2} * {2:P} * {0} = {3:C2}", fraction.ToString(), linha.RetribNormal, linha.PercLayoff, percAUX));
 
-                    linha1.CompensacaoRetributiva = Math.Min(percAUX, limMax);
-                    extraData.AppendLine(string.Format("Compensação retributiva = Valor correspondente a {0} das horas não trabalhadas até ao máximo de 3 RMMG = Menor de {1:C2} e {2:C2} = {3:C2}", fraction.ToString(), percAUX, limMax, linha1.CompensacaoRetributiva));
+                    linha.CompensacaoRetributiva = Math.Min(percAUX, limMax);
+                    extraData.AppendLine(string.Format("Compensação retributiva = Valor correspondente a {0} das horas não trabalhadas até ao máximo de 3 RMMG = Menor de {1:C2} e {2:C2} = {3:C2}", fraction.ToString(), percAUX, limMax, linha.CompensacaoRetributiva));
 
-                    double vencTotalXCompensacao = linha1.RetribHorasTrab + linha1.CompensacaoRetributiva;
-                    extraData.AppendLine(string.Format("Valor total de horas trabalhadas + compensação horas não trabalhadas = {0:C2} + {1:C2} = {2:C2}", linha1.RetribHorasTrab, linha1.CompensacaoRetributiva, vencTotalXCompensacao));
+                    double vencTotalXCompensacao = linha.RetribHorasTrab + linha.CompensacaoRetributiva;
+                    extraData.AppendLine(string.Format("Valor total de horas trabalhadas + compensação horas não trabalhadas = {0:C2} + {1:C2} = {2:C2}", linha.RetribHorasTrab, linha.CompensacaoRetributiva, vencTotalXCompensacao));
 
                     double compMinima = 0;
                     // Top-up so worked pay plus compensation reaches LimiteMin. For example, with
                     // LimiteMin 211.67 and 180 + 96 = 276, no top-up is added.
-                    if (vencTotalXCompensacao < linha1.LimiteMin)
+                    if (vencTotalXCompensacao < linha.LimiteMin)
                     {
-                        compMinima = linha1.LimiteMin - vencTotalXCompensacao;
-                        extraData.AppendLine(string.Format("Como valor anterior é menor que salário mínimo então é adicionada compensação da diferença => {0:C2} - {1:C2} = {2:C2}", linha1.LimiteMin, vencTotalXCompensacao, compMinima));
+                        compMinima = linha.LimiteMin - vencTotalXCompensacao;
+                        extraData.AppendLine(string.Format("Como valor anterior é menor que salário mínimo então é adicionada compensação da diferença => {0:C2} - {1:C2} = {2:C2}", linha.LimiteMin, vencTotalXCompensacao, compMinima));
                     }
 
                     #region CompensaçãoAdicional
-                    linha1.CompensacaoRetribAdicional = 0;
+                    linha.CompensacaoRetribAdicional = 0;
                     // Reference year 2020 adds extra only for a 75% billing loss with more than
                     // 60% reduction. The extra raises the total toward 88% of normal pay, limited
                     // by what remains under the 3 RMMG cap after compensation and the minimum
                     // top-up.
-                    if (linha1.AnoRef == 2020)
+                    if (linha.AnoRef == 2020)
                     {
                         if (parameters.PercentagemQuebraFaturacao == PercentagemQuebraFaturacaoEnumeration.IgualOuSuperior75)
                         {
-                            if (linha1.PercLayoff > 0.6)
+                            if (linha.PercLayoff > 0.6)
                             {
-                                double compAUX = Math.Max((linha1.RetribNormal * 0.88) - (vencTotalXCompensacao + compMinima), 0).Arredonda(2);
+                                double compAUX = Math.Max((linha.RetribNormal * 0.88) - (vencTotalXCompensacao + compMinima), 0).Arredonda(2);
 
-                                double compAUX2 = Math.Max(limMax - linha1.CompensacaoRetributiva - compMinima, 0).Arredonda(2);
+                                double compAUX2 = Math.Max(limMax - linha.CompensacaoRetributiva - compMinima, 0).Arredonda(2);
 
-                                linha1.CompensacaoRetribAdicional = Math.Min(compAUX, compAUX2).Arredonda(2);
+                                linha.CompensacaoRetribAdicional = Math.Min(compAUX, compAUX2).Arredonda(2);
 
-                                if (linha1.CompensacaoRetribAdicional > 0)
+                                if (linha.CompensacaoRetribAdicional > 0)
                                 {
-                                    extraData.AppendLine(string.Format("Como quebra faturação é igual ou superior a 75% e redução do PNT > 60 então foi considerada compensação adicional de {0:C2} para cumprir 88% do vencimento ({1:C2}) até ao máximo de 3 RMMG.", linha1.CompensacaoRetribAdicional, linha1.RetribNormal * 0.88));
+                                    extraData.AppendLine(string.Format("Como quebra faturação é igual ou superior a 75% e redução do PNT > 60 então foi considerada compensação adicional de {0:C2} para cumprir 88% do vencimento ({1:C2}) até ao máximo de 3 RMMG.", linha.CompensacaoRetribAdicional, linha.RetribNormal * 0.88));
                                 }
                             }
                         }
                     }
-                    else if (linha1.AnoRef >= 2021)
+                    else if (linha.AnoRef >= 2021)
                     {
                         // From 2021 the target is full normal pay, capped at 3 RMMG. The extra is
                         // the shortfall, rounded to 2 decimals, or zero when there is none.
-                        double valorMaximoAlcancar = Math.Min(limMax, linha1.RetribNormal);
+                        double valorMaximoAlcancar = Math.Min(limMax, linha.RetribNormal);
 
                         if ((vencTotalXCompensacao + compMinima) < valorMaximoAlcancar)
                         {
-                            linha1.CompensacaoRetribAdicional = (valorMaximoAlcancar - (vencTotalXCompensacao + compMinima)).Arredonda(2);
+                            linha.CompensacaoRetribAdicional = (valorMaximoAlcancar - (vencTotalXCompensacao + compMinima)).Arredonda(2);
                         }
 
-                        if (linha1.CompensacaoRetribAdicional > 0)
+                        if (linha.CompensacaoRetribAdicional > 0)
                         {
-                            extraData.AppendLine(string.Format("Foi considerada compensação adicional de {0:C2} para cumprir a retribuição normal iliquída até 3 RMMG.", linha1.CompensacaoRetribAdicional));
+                            extraData.AppendLine(string.Format("Foi considerada compensação adicional de {0:C2} para cumprir a retribuição normal iliquída até 3 RMMG.", linha.CompensacaoRetribAdicional));
                         }
                     }
                     #endregion
 
                     // NovoValor is only the compensation part (base, minimum top-up and extra). It
                     // excludes the pay for worked hours.
-                    linha1.NovoValor = linha1.CompensacaoRetributiva + compMinima + linha1.CompensacaoRetribAdicional;
+                    linha.NovoValor = linha.CompensacaoRetributiva + compMinima + linha.CompensacaoRetribAdicional;
 
-                    linha1.Notas = extraData.ToString();
+                    linha.Notas = extraData.ToString();
                     // Per-row progress within this company's share. The row counter dblIncCP is
                     // post-incremented, so the first row reports the company's starting
                     // percentage.
