@@ -200,25 +200,25 @@ WHERE M.Ano = {ano} AND M.Origem IN (11,7,21) AND M.MesFiscal = {mes} AND M.Ause
                                 // only while those days stay within both the effective absence and
                                 // the processing period.
                                 if(inicio.DayOfWeek == DayOfWeek.Monday) {
-                                    var precA = inicio.AddDays(-1);
+                                    var domingo = inicio.AddDays(-1);
                                     var perI = Convert.ToDateTime(row["PerInicial"]).Date;
-                                    if(precA >= initAusenciaEf && precA >= perI) {
-                                        inicio = precA;
-                                        var precB = precA.Date.AddDays(-1);
-                                        if(precB >= initAusenciaEf && precB >= perI)
-                                            inicio = precB;
+                                    if(domingo >= initAusenciaEf && domingo >= perI) {
+                                        inicio = domingo;
+                                        var sabado = domingo.Date.AddDays(-1);
+                                        if(sabado >= initAusenciaEf && sabado >= perI)
+                                            inicio = sabado;
                                     }
                                 }
                                 // A Friday end is likewise moved forward to Saturday and Sunday
                                 // within the period and the absence.
                                 if(fim.DayOfWeek == DayOfWeek.Friday) {
-                                    var precC = fim.Date.AddDays(1);
+                                    var sabado = fim.Date.AddDays(1);
                                     var perF = Convert.ToDateTime(row["PerFinal"]).Date;
-                                    if(precC <= perF && precC <= finalAusenciaEf.Date) {
-                                        fim = precC;
-                                        var precD = precC.AddDays(1);
-                                        if(precD <= perF && precD <= finalAusenciaEf.Date)
-                                            fim = precD;
+                                    if(sabado <= perF && sabado <= finalAusenciaEf.Date) {
+                                        fim = sabado;
+                                        var domingo = sabado.AddDays(1);
+                                        if(domingo <= perF && domingo <= finalAusenciaEf.Date)
+                                            fim = domingo;
                                     }
                                 }
                                 // The span is inclusive and capped at 30, e.g. Saturday 1st to

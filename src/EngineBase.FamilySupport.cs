@@ -252,20 +252,20 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						if (valida) {
 							var ini = Convert.ToDateTime(row["FaltaInicial"]).Date;
 							var fim = Convert.ToDateTime(row["FaltaFinal"]).Date;
-							var auxInic = !DBNull.Value.Equals(row["DataAusIniEfetiva"]) ? Convert.ToDateTime(row["DataAusIniEfetiva"]).Date : new DateTime();
-							var auxFim = !DBNull.Value.Equals(row["DataAusFimEfetiva"]) ? Convert.ToDateTime(row["DataAusFimEfetiva"]).Date : new DateTime();
+							var initAusenciaEf = !DBNull.Value.Equals(row["DataAusIniEfetiva"]) ? Convert.ToDateTime(row["DataAusIniEfetiva"]).Date : new DateTime();
+							var finalAusenciaEf = !DBNull.Value.Equals(row["DataAusFimEfetiva"]) ? Convert.ToDateTime(row["DataAusFimEfetiva"]).Date : new DateTime();
 
 							// An absence starting on Monday is pulled back over Sunday, and then
 							// Saturday. Each step is taken only if the day is not before the
 							// effective absence start or the period start. For example, Monday 8th
 							// with an effective start on the 6th becomes the 6th.
 							if (ini.DayOfWeek == DayOfWeek.Monday) {
-								var sunDay = ini.AddDays(-1).Date;
-								if (sunDay >= auxInic && sunDay >= Convert.ToDateTime(row["PerInicial"]).Date) {
-									ini = sunDay;
-									var sunDay2 = sunDay.Date.AddDays(-1);
-									if (sunDay2 >= auxInic && sunDay2 >= Convert.ToDateTime(row["PerInicial"]).Date) {
-										ini = sunDay2;
+								var domingo = ini.AddDays(-1).Date;
+								if (domingo >= initAusenciaEf && domingo >= Convert.ToDateTime(row["PerInicial"]).Date) {
+									ini = domingo;
+									var sabado = domingo.Date.AddDays(-1);
+									if (sabado >= initAusenciaEf && sabado >= Convert.ToDateTime(row["PerInicial"]).Date) {
+										ini = sabado;
 									}
 								}
 							}
@@ -274,12 +274,12 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 							// and then Sunday, bounded by the period end and the effective absence
 							// end.
 							if (fim.DayOfWeek == DayOfWeek.Friday) {
-								var SatDay = fim.Date.AddDays(1);
-								if (SatDay <= Convert.ToDateTime(row["PerFinal"]).Date && SatDay <= auxFim.Date) {
-									fim = SatDay;
-									var SatSunDay = SatDay.AddDays(1);
-									if (SatSunDay <= Convert.ToDateTime(row["PerFinal"]).Date && SatSunDay <= auxFim.Date) {
-										fim = SatSunDay;
+								var sabado = fim.Date.AddDays(1);
+								if (sabado <= Convert.ToDateTime(row["PerFinal"]).Date && sabado <= finalAusenciaEf.Date) {
+									fim = sabado;
+									var domingo = sabado.AddDays(1);
+									if (domingo <= Convert.ToDateTime(row["PerFinal"]).Date && domingo <= finalAusenciaEf.Date) {
+										fim = domingo;
 									}
 								}
 							}
