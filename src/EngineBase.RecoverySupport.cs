@@ -27,8 +27,8 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
             LinhaProcApoioRetoma linha = null;
             // Each company gets an equal share of the 0–100 progress range. For example, 4
             // companies get 25 each.
-            double fShowPercentage = 100d / parameters.Companies.Count();
-            double dblPercentage = 0;
+            double stepSize = 100d / parameters.Companies.Count();
+            double stepProgress = 0;
 
             StringBuilder extraData = new StringBuilder(512);
 
@@ -106,8 +106,8 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
 
                 // An empty result gives Infinity here. That is harmless, because the row loop does
                 // not run.
-                double dblIncPerc = fShowPercentage / data.Rows.Count;
-                double dblIncCP = 0;
+                double lineStepSize = stepSize / data.Rows.Count;
+                double lineStepProgress = 0;
 
                 foreach (DataRow row in data.Rows)
                 {
@@ -230,7 +230,7 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                         }
                     }
 
-                    double percAUX;
+                    double valorHorasNaoTrabalhadas;
                     double horasSemana = Convert.ToDouble(row["HorasHorario"]);
                     double horasFT = Convert.ToDouble(row["HorasIRT"]);
                     if (linha.Parcial)
@@ -238,44 +238,44 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
 
                         if (parameters.ParciaisUsaRegraSS)
                         {
-                            bool lOk = true;
+                            bool valida = true;
                             if (DBNull.Value.Equals(row["FaltaInicial"]) || DBNull.Value.Equals(row["FaltaFinal"]))
                             {
                                 sb.AppendLine(string.Format("Não foi possivel determinar as faltas associadas à ausência do funcionário {0} na empresa {1}.", linha.Funcionario, c.Codigo));
-                                lOk = false;
+                                valida = false;
                             }
                             if (DBNull.Value.Equals(row["DataAusIniEfetiva"]) || DBNull.Value.Equals(row["DataAusFimEfetiva"]))
                             {
                                 sb.AppendLine(string.Format("Não foi possivel determinar a ausência total para o funcionário {0} na empresa {1}.", linha.Funcionario, c.Codigo));
-                                lOk = false;
+                                valida = false;
                             }
 
-                            if (lOk)
+                            if (valida)
                             {
                                 //verifica se dias das faltas(FaltaInicial e FaltaFinal) são efetivamente os dias que marcam o início/fim da ausência efetiva do funcionário
                                 //e caso não sejam altera-os para considerar o fim-de-semana caso as datas iniciais e/ou finais estejam incluídos no mesmo
-                                DateTime dt1 = Convert.ToDateTime(row["FaltaInicial"]).Date;
-                                DateTime dt2 = Convert.ToDateTime(row["FaltaFinal"]).Date;
-                                DateTime dt3 = Convert.ToDateTime(row["DataAusIniEfetiva"]).Date;
-                                DateTime dt4 = Convert.ToDateTime(row["DataAusFimEfetiva"]).Date;
+                                DateTime inicio = Convert.ToDateTime(row["FaltaInicial"]).Date;
+                                DateTime fim = Convert.ToDateTime(row["FaltaFinal"]).Date;
+                                DateTime initAusenciaEf = Convert.ToDateTime(row["DataAusIniEfetiva"]).Date;
+                                DateTime finalAusenciaEf = Convert.ToDateTime(row["DataAusFimEfetiva"]).Date;
                                 // Pushes the start of the absence back over a preceding weekend,
                                 // but never before the effective absence start or the period
                                 // start. For example, absences from Monday the 5th with absence
                                 // start Saturday the 3rd become Saturday the 3rd, and with absence
                                 // start Sunday the 4th become Sunday the 4th.
-                                if (dt1.DayOfWeek == DayOfWeek.Monday)
+                                if (inicio.DayOfWeek == DayOfWeek.Monday)
                                 {
                                     //O inicio das faltas é uma segunda então recuamos até ao sábado anterior
 
-                                    DateTime dtAux1 = dt1.AddDays(-1), dtAux3 = Convert.ToDateTime(row["PerInicial"]).Date;
-                                    if (dtAux1 >= dt3 && dtAux1 >= dtAux3)
+                                    DateTime domingo = inicio.AddDays(-1), perI = Convert.ToDateTime(row["PerInicial"]).Date;
+                                    if (domingo >= initAusenciaEf && domingo >= perI)
                                     {
-                                        dt1 = dtAux1;
+                                        inicio = domingo;
 
-                                        DateTime dtAux2 = dtAux1.Date.AddDays(-1);
-                                        if (dtAux2 >= dt3 && dtAux2 >= dtAux3)
+                                        DateTime sabado = domingo.Date.AddDays(-1);
+                                        if (sabado >= initAusenciaEf && sabado >= perI)
                                         {
-                                            dt1 = dtAux2;
+                                            inicio = sabado;
                                         }
                                     }
                                 }
@@ -283,26 +283,26 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                                 // Mirror of the Monday case: extends a Friday end to Saturday and
                                 // then Sunday, while staying within the period end and the
                                 // effective absence end.
-                                if (dt2.DayOfWeek == DayOfWeek.Friday)
+                                if (fim.DayOfWeek == DayOfWeek.Friday)
                                 {
                                     //O fim das faltas é uma sexta então avançamos até ao domingo seguinte
 
-                                    DateTime dtAux1 = dt2.Date.AddDays(1), dtAux3 = Convert.ToDateTime(row["PerFinal"]).Date;
-                                    if (dtAux1 <= dtAux3 && dtAux1 <= dt4.Date)
+                                    DateTime sabado = fim.Date.AddDays(1), perF = Convert.ToDateTime(row["PerFinal"]).Date;
+                                    if (sabado <= perF && sabado <= finalAusenciaEf.Date)
                                     {
-                                        dt2 = dtAux1;
+                                        fim = sabado;
 
-                                        DateTime dtAux2 = dtAux1.AddDays(1);
-                                        if (dtAux2 <= dtAux3 && dtAux2 <= dt4.Date)
+                                        DateTime domingo = sabado.AddDays(1);
+                                        if (domingo <= perF && domingo <= finalAusenciaEf.Date)
                                         {
-                                            dt2 = dtAux2;
+                                            fim = domingo;
                                         }
                                     }
                                 }
 
                                 // Calendar days inclusive of both ends, capped at 30. For example,
                                 // Saturday the 3rd to Sunday the 11th gives 9.
-                                linha.Duracao = Math.Min(30, (dt2 - dt1).Duration().Days + 1);
+                                linha.Duracao = Math.Min(30, (fim - inicio).Duration().Days + 1);
                             }
                         }
                         else
@@ -340,11 +340,11 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                         // returns is added to the notes.
                         if (parameters.FixFev28)
                         {
-                            string extraDataAux = null;
-                            linha.Duracao = Extensions.FixDuracaoFev(row["FaltaInicial"], row["FaltaFinal"], linha.Duracao, out extraDataAux);
-                            if (!string.IsNullOrWhiteSpace(extraDataAux))
+                            string nota = null;
+                            linha.Duracao = Extensions.FixDuracaoFev(row["FaltaInicial"], row["FaltaFinal"], linha.Duracao, out nota);
+                            if (!string.IsNullOrWhiteSpace(nota))
                             {
-                                extraData.AppendLine(extraDataAux);
+                                extraData.AppendLine(nota);
                             }
                         }
 
@@ -393,11 +393,11 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
 
                     // Pay for the unworked hours is normal pay times the reduction times the
                     // fraction. For example, 300 * 0.4 * 4/5 = 96.
-                    percAUX = linha.RetribNormal * linha.PercLayoff * fraction.ToDouble();
-                    extraData.AppendLine(string.Format("Valor correspondente a {0} das horas não trabalhadas = Retribuição normal * % lay-off * fração de horas trabalhadas = {1:C2} * {2:P} * {0} = {3:C2}", fraction.ToString(), linha.RetribNormal, linha.PercLayoff, percAUX));
+                    valorHorasNaoTrabalhadas = linha.RetribNormal * linha.PercLayoff * fraction.ToDouble();
+                    extraData.AppendLine(string.Format("Valor correspondente a {0} das horas não trabalhadas = Retribuição normal * % lay-off * fração de horas trabalhadas = {1:C2} * {2:P} * {0} = {3:C2}", fraction.ToString(), linha.RetribNormal, linha.PercLayoff, valorHorasNaoTrabalhadas));
 
-                    linha.CompensacaoRetributiva = Math.Min(percAUX, limMax);
-                    extraData.AppendLine(string.Format("Compensação retributiva = Valor correspondente a {0} das horas não trabalhadas até ao máximo de 3 RMMG = Menor de {1:C2} e {2:C2} = {3:C2}", fraction.ToString(), percAUX, limMax, linha.CompensacaoRetributiva));
+                    linha.CompensacaoRetributiva = Math.Min(valorHorasNaoTrabalhadas, limMax);
+                    extraData.AppendLine(string.Format("Compensação retributiva = Valor correspondente a {0} das horas não trabalhadas até ao máximo de 3 RMMG = Menor de {1:C2} e {2:C2} = {3:C2}", fraction.ToString(), valorHorasNaoTrabalhadas, limMax, linha.CompensacaoRetributiva));
 
                     double vencTotalXCompensacao = linha.RetribHorasTrab + linha.CompensacaoRetributiva;
                     extraData.AppendLine(string.Format("Valor total de horas trabalhadas + compensação horas não trabalhadas = {0:C2} + {1:C2} = {2:C2}", linha.RetribHorasTrab, linha.CompensacaoRetributiva, vencTotalXCompensacao));
@@ -423,11 +423,11 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                         {
                             if (linha.PercLayoff > 0.6)
                             {
-                                double compAUX = Math.Max((linha.RetribNormal * 0.88) - (vencTotalXCompensacao + compMinima), 0).Arredonda(2);
+                                double compAte88 = Math.Max((linha.RetribNormal * 0.88) - (vencTotalXCompensacao + compMinima), 0).Arredonda(2);
 
-                                double compAUX2 = Math.Max(limMax - linha.CompensacaoRetributiva - compMinima, 0).Arredonda(2);
+                                double compAteLimMax = Math.Max(limMax - linha.CompensacaoRetributiva - compMinima, 0).Arredonda(2);
 
-                                linha.CompensacaoRetribAdicional = Math.Min(compAUX, compAUX2).Arredonda(2);
+                                linha.CompensacaoRetribAdicional = Math.Min(compAte88, compAteLimMax).Arredonda(2);
 
                                 if (linha.CompensacaoRetribAdicional > 0)
                                 {
@@ -459,16 +459,16 @@ WHERE M.Ano = {1} AND M.Origem IN (11,7,21) AND M.MesFiscal = {2} AND M.Ausencia
                     linha.NovoValor = linha.CompensacaoRetributiva + compMinima + linha.CompensacaoRetribAdicional;
 
                     linha.Notas = extraData.ToString();
-                    // Per-row progress within this company's share. The row counter dblIncCP is
-                    // post-incremented, so the first row reports the company's starting
-                    // percentage.
-                    progress(this, new ProgressChangedEventArgs((int)(dblPercentage + (dblIncPerc * dblIncCP++)), c));
+                    // Per-row progress within this company's share. The row counter
+                    // lineStepProgress is post-incremented, so the first row reports the company's
+                    // starting percentage.
+                    progress(this, new ProgressChangedEventArgs((int)(stepProgress + (lineStepSize * lineStepProgress++)), c));
                 }
 
                 // After each company the percentage advances by one full share, so cancellation is
                 // checked only between companies, never mid-company.
-                dblPercentage += fShowPercentage;
-                progress(this, new ProgressChangedEventArgs((int)dblPercentage, c));
+                stepProgress += stepSize;
+                progress(this, new ProgressChangedEventArgs((int)stepProgress, c));
 
                 if (cancelArgs.Cancel)
                 {
