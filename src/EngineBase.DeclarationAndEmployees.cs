@@ -19,9 +19,8 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 
             avisos = string.Empty;
 
-            // Update no progress bar
-            double l100Partition = 100.0 / parameters.Movimentos.Count(); // Dividir em 100 para ficar a percentagem
-            double acc100 = 0; // Acumulador para pérmitir valores decimais
+            double stepSize = 100.0 / parameters.Movimentos.Count(); // Dividir em 100 para ficar a percentagem
+            double progressValue = 0; // Acumulador para pérmitir valores decimais
 
 
             foreach (var mapa in parameters.Movimentos)
@@ -136,10 +135,9 @@ WHERE CS.TaxaEmpresa < T.TaxaReduzida AND Nome LIKE '¶%'";
                     throw new Exception(string.Format("Ocorreu um erro ao gerar a declaração na empresa {0}: {1}", mapa.Company.Codigo, ex.Message), ex);
                 }
 
-                // Update progress bar                
-                acc100 += l100Partition; // Guardar 
+                progressValue += stepSize;
                 if (progress != null)
-                    progress(this, new ProgressChangedEventArgs((int)acc100, mapa.Empresa));
+                    progress(this, new ProgressChangedEventArgs((int)progressValue, mapa.Empresa));
 
                 // Cancellation is checked only after a company has finished, so a company's
                 // transaction is never left half done.
@@ -159,9 +157,8 @@ WHERE CS.TaxaEmpresa < T.TaxaReduzida AND Nome LIKE '¶%'";
             var erros = new StringBuilder();
             int numErros = 0;
 
-            // Update no progress bar
-            double l100Partition = 100.0 / companies.Count; // Dividir em 100 para ficar a percentagem
-            double acc100 = 0; // Acumulador para pérmitir valores decimais
+            double stepSize = 100.0 / companies.Count; // Dividir em 100 para ficar a percentagem
+            double progressValue = 0; // Acumulador para pérmitir valores decimais
 
             foreach (var company in companies)
             {
@@ -175,10 +172,9 @@ WHERE CS.TaxaEmpresa < T.TaxaReduzida AND Nome LIKE '¶%'";
                     numErros++;
                 }
 
-                // Update progress bar                
-                acc100 += l100Partition; // Guardar 
+                progressValue += stepSize;
                 if (progress != null)
-                    progress(this, new ProgressChangedEventArgs((int)acc100, company.Codigo));
+                    progress(this, new ProgressChangedEventArgs((int)progressValue, company.Codigo));
 
                 if (cancelArgs != null && cancelArgs.Cancel)
                     throw new OperationCanceledException();
@@ -238,7 +234,6 @@ WHERE CSS.MesMapa = '{0:0000}{1:00}' ", ano, mes));
         /// </summary>
         public IEnumerable<Employee> GetFuncionarios(IEnumerable<Company> companies, DateTime dataInicio, DateTime dataFim, ProgressChangedEventHandler progress, CancelEventArgs cancelArgs)
         {
-            // Update progress bar
             int workDone = 0;
 
             foreach (var company in companies)
@@ -259,7 +254,6 @@ FROM {0}..Funcionarios F
 ORDER BY F.Codigo
 ", company.DBName, dataInicio.ToSql(), dataFim.ToSql()));
 
-                // Do work
                 Employee employee = null;
                 foreach (DataRow row in dtEmployees.Rows)
                 {
@@ -290,7 +284,6 @@ ORDER BY F.Codigo
                         else
                             employee.AusenciaPeriodo = "<Inexistente>";
 
-                        // Return
                         yield return employee;
                         // The object is yielded before its later rows are read. Absences on
                         // following rows are appended to the same instance after the caller has
@@ -308,11 +301,9 @@ ORDER BY F.Codigo
                     }
                 }
 
-                // Cancel
                 if (cancelArgs.Cancel)
                     throw new OperationCanceledException();
 
-                //Done Update Progress
                 if (progress != null)
                     progress(this, new ProgressChangedEventArgs((++workDone) * 100 / companies.Count(), company));
             }

@@ -170,7 +170,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 
 			var procs = new List<Processamento>();
 			Processamento proc = null;
-			int valueCompanies = 0;
+			int companiesDone = 0;
 			StringBuilder avisosSB = new StringBuilder();
 			foreach (var comp in companies) {
 
@@ -409,8 +409,8 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 				}
 				// Progress is reported once per finished company as a whole percentage of the
 				// list, for example 2 of 3 gives 66.
-				valueCompanies++;
-				progress(this, new ProgressChangedEventArgs((int)((valueCompanies * 100.0) / companies.Count), comp));
+				companiesDone++;
+				progress(this, new ProgressChangedEventArgs((int)((companiesDone * 100.0) / companies.Count), comp));
 				// Cancellation is checked only between companies. Rows built so far are discarded
 				// by the exception, and avisos is never assigned on that path.
 				if (cancelArgs.Cancel) {
