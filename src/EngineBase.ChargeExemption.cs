@@ -233,7 +233,7 @@ AND M.Ano = {0} AND M.Mesfiscal = {1} AND M.Funcionario = '{2}'", parameters.Ano
                     // progress again and can throw on cancellation.
                     FixEncargosCBL(new List<Company>() { company }, parameters.Ano, parameters.Mes, progress, cancelArgs);
 
-                    System.Diagnostics.Trace.TraceInformation(string.Format("{0} - UpdateEncargosSS", company.Codigo));
+                    Trace.TraceInformation(string.Format("{0} - UpdateEncargosSS", company.Codigo));
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {

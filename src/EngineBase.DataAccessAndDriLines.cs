@@ -161,7 +161,7 @@ WHERE M.CalculoDiferidoActivo = 0 AND M.Ano = @Ano AND M.MesFiscal = @Mes AND FL
             // Each company's share of the progress bar. With 4 companies each gets 25, so row 50
             // of 100 in the second company reports 25 + 12.5 = 37.5, shown as 37. An empty company
             // list makes this decimal division throw.
-            decimal barVal = (decimal)100 / num;
+            decimal barVal = 100M / num;
 
 
             StringBuilder sbErros = new StringBuilder();
@@ -471,7 +471,7 @@ GROUP By TaxaEmpresa, TaxaNormal, TaxaFuncionario
 
             int num = parameters.Companies.Count();
             decimal n = 0;
-            decimal barVal = (decimal)100 / num;
+            decimal barVal = 100M / num;
 
             StringBuilder sbErros = new StringBuilder();
 

@@ -26,7 +26,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
         /// Per-company failures go into avisos instead of stopping the run.
         /// </summary>
         public virtual List<LinhaProcIsentar> GetLinhasIsentar(GetLinhasIsentarParameters parameters, out string avisos,
-            ProgressChangedEventHandler progress, System.ComponentModel.CancelEventArgs cancelArgs)
+            ProgressChangedEventHandler progress, CancelEventArgs cancelArgs)
         {
             List<LinhaProcIsentar> lst = new List<LinhaProcIsentar>();
             string sql = null;

@@ -304,7 +304,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						// Determinar os totais de RMMG e valor por dia
 						if (proc.RetribNormalDezAnoAnt == 0) {
 							proc.ValorParcial30 = proc.RMMG / proc.DiasProc30 * proc.Duracao;
-							proc.Notas += string.Format("AVISO IMPORTANTE: Foi considerada a RMMG atual por não ser possível determinar o valor de dezembro de 2020.\n");
+							proc.Notas += "AVISO IMPORTANTE: Foi considerada a RMMG atual por não ser possível determinar o valor de dezembro de 2020.\n";
 							proc.RetribNormalDia = proc.RMMG / proc.DiasProc30;
 						} else {
 							proc.ValorParcial30 = proc.RetribNormalDezAnoAnt / proc.DiasProc30 * proc.Duracao;
@@ -326,7 +326,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						// The maximum is three times daily RMMG over the duration, for example
 						// 22.17 * 10 * 3 = 665.10.
 						proc.LimMax = (proc.Duracao * proc.RMMGDia * 3.0).Arredonda(2);
-						proc.Notas += string.Format("Limite máximo = 3x RMMG.\n", proc.RMMGDia * proc.Duracao);
+						proc.Notas += "Limite máximo = 3x RMMG.\n";
 						// Two thirds of reference pay, rounded to cents, is the value that is then
 						// clamped between the limits.
 						proc.NovoValor = (proc.RetribNormalDia * proc.Duracao * 2 / 3.0).Arredonda(2);
@@ -334,10 +334,10 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						// The minimum is tested first. If the minimum exceeds the maximum, a value
 						// below both ends up at the minimum.
 						if (proc.NovoValor < proc.LimMin) {
-							proc.Notas += string.Format("Como valor é inferior ao RMMG o valor será o valor minimo.\n");
+							proc.Notas += "Como valor é inferior ao RMMG o valor será o valor minimo.\n";
 							proc.NovoValor = proc.LimMin;
 						} else if (proc.NovoValor > proc.LimMax) {
-							proc.Notas += string.Format("Como valor é superior a 3xRMMG o valor será o valor máximo.\n");
+							proc.Notas += "Como valor é superior a 3xRMMG o valor será o valor máximo.\n";
 							proc.NovoValor = proc.LimMax;
 						}
 
@@ -378,7 +378,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						// branch, so both branches explain it with the same notes.
 						if (proc.RetribNormalDezAnoAnt == 0) {
 							proc.ValorParcial30 = proc.RMMG / proc.DiasProc30 * proc.Duracao;
-							proc.Notas += string.Format("AVISO IMPORTANTE: Foi considerada a RMMG atual por não ser possível determinar o valor de dezembro de 2020.\n");
+							proc.Notas += "AVISO IMPORTANTE: Foi considerada a RMMG atual por não ser possível determinar o valor de dezembro de 2020.\n";
 							proc.RetribNormalDia = proc.RMMG / proc.DiasProc30;
 						} else {
 							proc.ValorParcial30 = proc.RetribNormalDezAnoAnt / proc.DiasProc30 * proc.Duracao;
@@ -390,10 +390,10 @@ namespace DRAROTRO.HumanResources.SS2020.Engines {
 						// part-time branch. The supplement is computed from the already clamped
 						// value.
 						if (proc.NovoValor < proc.LimMin) {
-							proc.Notas += string.Format("Como valor é inferior ao RMMG o valor será o valor minimo.\n");
+							proc.Notas += "Como valor é inferior ao RMMG o valor será o valor minimo.\n";
 							proc.NovoValor = proc.LimMin;
 						} else if (proc.NovoValor > proc.LimMax) {
-							proc.Notas += string.Format("Como valor é superior a 3xRMMG o valor será o valor máximo.\n");
+							proc.Notas += "Como valor é superior a 3xRMMG o valor será o valor máximo.\n";
 							proc.NovoValor = proc.LimMax;
 						}
 						if (monoparental && new DateTime(proc.AnoRef, proc.PeriodoRef, 1) >= new DateTime(2021, 2, 1)) {

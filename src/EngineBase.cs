@@ -105,7 +105,7 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 				i++;
 				// The percentage is the share of companies done so far, e.g. 3 of 4 gives 75. The
 				// progress handler must not be null.
-				progress.Invoke(this, new ProgressChangedEventArgs((int)((double)(i * 100.0d) / (double)companies.Count), company));
+				progress.Invoke(this, new ProgressChangedEventArgs((int)(i * 100.0 / companies.Count), company));
 				// Cancellation is checked only after a company is fully read, so its rows stay and
 				// the partial list is returned.
 				if (cancelArgs.Cancel) break;
