@@ -390,12 +390,12 @@ FROM   CadastroSegSocial S
             // The same filter fills both {0} placeholders, so the merge and the delete see the
             // same set of rows. The text goes through string.Format, so the SQL above must contain
             // no other braces.
-            string queryC = $"\t\tWHERE Ano = {ano} And MesMapa = '{ano:0000}{mes:00}'";
+            string filtro = $"\t\tWHERE Ano = {ano} And MesMapa = '{ano:0000}{mes:00}'";
 
             if (!all)
-                queryC += string.Format(" AND Funcionario = '{0}'", funcionario.Replace("'", "''"));
+                filtro += string.Format(" AND Funcionario = '{0}'", funcionario.Replace("'", "''"));
 
-            string queryFinal = string.Format(query, queryC);
+            string queryFinal = string.Format(query, filtro);
             UpdateData(company, queryFinal);
 
             query = string.Format("UPDATE CadastroSegSocial SET Natureza = '6' WHERE MesMapa = '{0:0000}{1:00}' AND DiasTrabalho = 0 AND Editado = 1 AND Natureza = 'P' ", ano, mes);

@@ -74,20 +74,20 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
                                         }
 
                                         decimal valorAnt = 0;
-                                        foreach (var natGrp in grupoPorNatureza)
+                                        foreach (var movimento in grupoPorNatureza)
                                         {
                                             // Each movement adds its subject value times the
                                             // fraction. It also adds the absences from other
                                             // months, weighted by the share ValorSujeito/Valor. A
                                             // Valor of zero throws DivideByZeroException, which
                                             // fails this employee.
-                                            valorAnt += natGrp.ValorSujeito * natGrp.Fracao + (decimal)natGrp.ValorFaltasOutrosMeses * natGrp.ValorSujeito / natGrp.Valor * natGrp.Fracao;
+                                            valorAnt += movimento.ValorSujeito * movimento.Fracao + (decimal)movimento.ValorFaltasOutrosMeses * movimento.ValorSujeito / movimento.Valor * movimento.Fracao;
                                             // Here only lines with a non-negative IdLinha get a
                                             // per-movement update. The split branch below updates
                                             // every line.
-                                            if (natGrp.IdLinha >= 0)
+                                            if (movimento.IdLinha >= 0)
                                             {
-                                                updates.AppendLine(string.Format(NumberFormatInfo.InvariantInfo, @"UPDATE MovimentosFuncionarios SET ValorSegSocialEntPatronal = {0} WHERE NumProc = {1} AND IdLinha = {2} AND CodMov = '{3}'", natGrp.NovoEncargoTotal, natGrp.NumProc, natGrp.IdLinha, EscapeSql(natGrp.Remuneracao)));
+                                                updates.AppendLine(string.Format(NumberFormatInfo.InvariantInfo, @"UPDATE MovimentosFuncionarios SET ValorSegSocialEntPatronal = {0} WHERE NumProc = {1} AND IdLinha = {2} AND CodMov = '{3}'", movimento.NovoEncargoTotal, movimento.NumProc, movimento.IdLinha, EscapeSql(movimento.Remuneracao)));
                                             }
                                         }
 
@@ -107,11 +107,11 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 
                                         decimal valorAntIni = 0, valorAntFim = 0;
 
-                                        foreach (var natGrp in grupoPorNatureza)
+                                        foreach (var movimento in grupoPorNatureza)
                                         {
-                                            valorAntIni += natGrp.ValorSujeito * fator30Ini;
-                                            valorAntFim += natGrp.ValorSujeito * fator30Fim;
-                                            updates.AppendLine(string.Format(NumberFormatInfo.InvariantInfo, @"UPDATE MovimentosFuncionarios SET ValorSegSocialEntPatronal = {0} WHERE NumProc = {1} AND IdLinha = {2} AND CodMov = '{3}'", natGrp.NovoEncargoTotal, natGrp.NumProc, natGrp.IdLinha, EscapeSql(natGrp.Remuneracao)));
+                                            valorAntIni += movimento.ValorSujeito * fator30Ini;
+                                            valorAntFim += movimento.ValorSujeito * fator30Fim;
+                                            updates.AppendLine(string.Format(NumberFormatInfo.InvariantInfo, @"UPDATE MovimentosFuncionarios SET ValorSegSocialEntPatronal = {0} WHERE NumProc = {1} AND IdLinha = {2} AND CodMov = '{3}'", movimento.NovoEncargoTotal, movimento.NumProc, movimento.IdLinha, EscapeSql(movimento.Remuneracao)));
                                         }
                                         valorAntIni = (decimal)Extensions.Arredonda((double)valorAntIni, 2);
                                         valorAntFim = (decimal)Extensions.Arredonda((double)valorAntFim, 2);
