@@ -13,11 +13,11 @@ namespace DRAROTRO.HumanResources.SS2020.Engines
 	{
 		protected double DaRmmg(int ano, int domicilioFiscal)
 		{
-			// Values above 2 fall back to index 0; negative values are passed on unchanged, and
-			// the array lookup below then throws IndexOutOfRangeException.
-			if (domicilioFiscal > 2)
+			// Values above Madeira fall back to Continente; negative values are passed on
+			// unchanged, and the array lookup below then throws IndexOutOfRangeException.
+			if (domicilioFiscal > (int)DomicilioFiscal.Madeira)
 			{
-				domicilioFiscal = 0;
+				domicilioFiscal = (int)DomicilioFiscal.Continente;
 			}
 			return DaRmmg(ano, (DomicilioFiscal)domicilioFiscal);
 		}
